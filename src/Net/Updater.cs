@@ -62,3 +62,11 @@ public sealed record StagedFile(string Name, string TempPath, string Sha256);
 
 /// <summary>Итог одной попытки обновить клиент.</summary>
 public sealed record UpdateResult(UpdateState State, UpdateInfo? Info, string Message);
+
+/// <summary>Итог проверки обновления.</summary>
+public enum UpdateState
+{
+    UpToDate,
+    Available,
+    Failed,
+}

@@ -414,3 +414,26 @@ public sealed class ConnectionStages
 		return text.Trim().TrimEnd('.');
 	}
 }
+
+/// <summary>Этапы подключения в порядке столбов луча.</summary>
+public enum ConnectStage
+{
+    Core,
+    Channel,
+    Server,
+    Windows,
+}
+
+public enum StageStatus
+{
+    Pending,
+    Running,
+    Ok,
+    Failed,
+    Need,
+    Later,
+    Think,
+    Unknown,
+    Retry,
+    Skip,
+}

@@ -153,3 +153,37 @@ public static class DefaultRouting
 public sealed record FlagSpec(FlagLayout Layout, string[] Colors, double[] Weights,
     FlagOverlay Overlay = FlagOverlay.None,
     string? OverlayColor = null, string? OverlayColor2 = null);
+
+public enum FlagLayout
+{
+    Horizontal,
+    Vertical,
+    Solid,
+}
+
+public enum FlagOverlay
+{
+    None,
+    FinlandCross,
+    Canton,
+    UnionJack,
+    NordicCross,
+    CrescentStar,
+    KazakhSun,
+    BolnisiCross,
+    Triangle,
+    SwissCross,
+    Disc,
+    SingaporeCrescent,
+    Bauhinia,
+    Taegeuk,
+    MapleLeaf,
+    BarLeft,
+    StarOfDavid,
+    BelarusOrnament,
+    SmallDisc,
+    Diamond,
+    Cross,
+    SplitDisc,
+    Crescent,
+}

@@ -79,15 +79,15 @@ public sealed partial class LogService : ILog
         if (known is { } rewritten)
         {
             // A rewrite with null text means the line is dropped.
-            if (rewritten.text is null) return;
-            Add(new LogEntry(DateTime.Now, rewritten.level, LogSource.Core, rewritten.text));
+            if (rewritten.Text is null) return;
+            Add(new LogEntry(DateTime.Now, rewritten.Level, LogSource.Core, rewritten.Text));
             return;
         }
 
         if (CoreMessages.Translate(message, level) is { } translated)
         {
             // The translation comes first and the original core text follows indented below it.
-            Add(new LogEntry(DateTime.Now, translated.level, LogSource.Core, $"{translated.text}\n    ↳ {message}"));
+            Add(new LogEntry(DateTime.Now, translated.Level, LogSource.Core, $"{translated.Text}\n    ↳ {message}"));
             return;
         }
 

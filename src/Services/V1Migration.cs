@@ -150,9 +150,9 @@ public static class V1Migration
         // AllExcept. If every rule is proxy and the catch-all is direct, they go to OnlySelected.
         // Either move also needs the current mode to be Off or the matching mode. A mix of direct
         // and proxy rules keeps all of them as custom.
-        if (directCands.Count > 0 && proxyCands.Count == 0 && (settings.AppsMode == AppGateMode.Off || settings.AppsMode == AppGateMode.AllExcept))
+        if (directCands.Count > 0 && proxyCands.Count == 0 && (settings.AppsMode == AppGateMode.All || settings.AppsMode == AppGateMode.AllExcept))
         { targetCands = directCands; targetMode = AppGateMode.AllExcept; override_ = true; }
-        else if (proxyCands.Count > 0 && directCands.Count == 0 && defaultTag == "direct" && (settings.AppsMode == AppGateMode.Off || settings.AppsMode == AppGateMode.OnlySelected))
+        else if (proxyCands.Count > 0 && directCands.Count == 0 && defaultTag == "direct" && (settings.AppsMode == AppGateMode.All || settings.AppsMode == AppGateMode.OnlySelected))
         { targetCands = proxyCands; targetMode = AppGateMode.OnlySelected; override_ = true; }
         else
         {

@@ -13,7 +13,7 @@ public partial class CountryPickerWindow : Window
     public sealed record Entry(string Code, string Name);
 
     private readonly List<Entry> _all = ServerCountry.All()
-        .Select(x => new Entry(x.Code, x.Name)).ToList();
+        .Select(x => new Entry(x.Iso, x.Name)).ToList();
 
     /// <summary>Выбранный код (ISO 3166-1 alpha-2) или "" — авто по адресу.</summary>
     public string SelectedCode { get; private set; } = "";

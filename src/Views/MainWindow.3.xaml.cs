@@ -145,7 +145,7 @@ public partial class MainWindow
             // again, so a late result from an earlier or restarted core never changes this
             // session's stages.
             var session = S.Core.StartedAt;
-            if (mode == RunMode.Proxy)
+            if (mode == RunMode.SystemProxy)
             {
                 stages.Begin(ConnectStage.Channel, "включаю системный прокси…");
                 UpdateConnectionUi();
@@ -281,7 +281,7 @@ public partial class MainWindow
         var before = stages[ConnectStage.Server].Status;
         // During repeat checks the stage keeps its Ok or Failed status while probing, so only the
         // first check shows "checking".
-        if (before is StageStatus.Idle or StageStatus.Waiting)
+        if (before is StageStatus.Pending)
             stages.Begin(ConnectStage.Server, "проверка ответа через туннель…");
         var probe = await TunnelProbe.CheckAsync(S.Core.ProbePort);
         if (S.Core.State != CoreState.Running || S.Core.StartedAt != session) return;

@@ -316,7 +316,7 @@ public partial class MainWindow : Window
 
         var themes = new[]
         {
-            new ThemeChoice(AppTheme.System, "Как в Windows"),
+            new ThemeChoice(AppTheme.Negotiated, "Как в Windows"),
             new ThemeChoice(AppTheme.Light, "Светлая"),
             new ThemeChoice(AppTheme.Dark, "Тёмная"),
         };

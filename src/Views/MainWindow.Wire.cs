@@ -496,7 +496,7 @@ public partial class MainWindow
             return false;
 
         // Off and Need are the only stage statuses that count as quiet.
-        return S.Stages.All.All(st => st.Status is StageStatus.Off or StageStatus.Need);
+        return S.Stages.All.All(st => st.Status is StageStatus.Pending or StageStatus.Need);
     }
 
     /// <summary>

@@ -1,6 +1,6 @@
 using System.Windows;
 using LiteVpn.Models;
-using LiteVpn.Services.V1Migration;
+using static LiteVpn.Services.V1Migration;
 
 namespace LiteVpn.Views;
 
