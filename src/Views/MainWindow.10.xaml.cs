@@ -35,6 +35,49 @@ public partial class MainWindow : Window
         _noticeAction2?.Invoke();
     }
 
+    /// <summary>
+    /// Полоска уведомления внизу окна: заголовок, пояснение и до двух кнопок. style — "ok",
+    /// "info" или "warn": предупреждение висит, пока его не закроют, остальное скрывается само.
+    /// </summary>
+    private void ShowNotice(string title, string? detail = null, string? action = null, Action? onAction = null,
+        string style = "info", string? action2 = null, Action? onAction2 = null)
+    {
+        // The close button and the auto-hide are wired once, on the first notice.
+        if (!_noticeTimerWired)
+        {
+            _noticeTimerWired = true;
+            _noticeTimer.Tick += (_, _) =>
+            {
+                _noticeTimer.Stop();
+                NoticeBar.Visibility = Visibility.Collapsed;
+            };
+            BtnNoticeClose.Click += (_, _) =>
+            {
+                _noticeTimer.Stop();
+                NoticeBar.Visibility = Visibility.Collapsed;
+            };
+        }
+
+        _noticeAction = onAction;
+        _noticeAction2 = onAction2;
+        TxtNotice.Text = title;
+        TxtNoticeSub.Text = detail ?? "";
+        TxtNoticeSub.Visibility = string.IsNullOrEmpty(detail) ? Visibility.Collapsed : Visibility.Visible;
+        // A button shows only with its label; a label without an action just closes the bar.
+        BtnNoticeAction.Content = action;
+        BtnNoticeAction.Visibility = action is null ? Visibility.Collapsed : Visibility.Visible;
+        BtnNoticeAction2.Content = action2;
+        BtnNoticeAction2.Visibility = action2 is null ? Visibility.Collapsed : Visibility.Visible;
+        IconNotice.SetResourceReference(System.Windows.Shapes.Shape.FillProperty,
+            style switch { "ok" => "B.Ok", "warn" => "B.Warn", _ => "B.Accent" });
+        NoticeBar.Visibility = Visibility.Visible;
+
+        // A new notice restarts the countdown, so it gets its full time on screen.
+        _noticeTimer.Stop();
+        if (style != "warn")
+            _noticeTimer.Start();
+    }
+
     // ===== значок в трее =====
 
     private static SdIcon? TrayIcon(string name)

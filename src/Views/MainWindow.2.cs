@@ -66,17 +66,6 @@ public partial class MainWindow : Window
         ConnectAnyway = 14,
         ZapretCancelPrompt = 15,
     }
-
-    private enum PreStartBlocker
-    {
-        None = 0,
-        FirstRun = 1,
-        NoServer = 2,
-        NoCallLink = 3,
-        AppsEmpty = 4,
-        NeedsAdmin = 5,
-        ZapretAsk = 6,
-    }
 }
 
 public sealed record SubSettingRow(string Id, string Title, string Url, bool ViaProxy);

@@ -269,6 +269,24 @@ public partial class MainWindow : Window
 
     // ===== Выпадашки =====
 
+    /// <summary>Пустое меню под кнопкой: пункты добавляет и открывает его вызывающий.</summary>
+    private static ContextMenu Flyout(FrameworkElement anchor) => new()
+    {
+        PlacementTarget = anchor,
+        Placement = System.Windows.Controls.Primitives.PlacementMode.Bottom,
+        VerticalOffset = 4,
+    };
+
+    /// <summary>Пункт меню: header — текст или готовый элемент.</summary>
+    private static MenuItem FlyoutItem(object header, RoutedEventHandler onClick, bool enabled = true)
+    {
+        var item = new MenuItem { Header = header, IsEnabled = enabled };
+        item.Click += onClick;
+        return item;
+    }
+
+    private static Separator FlyoutSeparator() => new();
+
     private void BtnServerRow_Click(object sender, RoutedEventArgs e)
     {
         var menu = Flyout(BtnServerRow);
@@ -422,7 +440,7 @@ public partial class MainWindow : Window
     /// <summary>Отключается и подключается: нужен, когда работающий туннель устарел (режим, сервер, звонок).</summary>
     private async Task<bool> ReconnectAsync()
     {
-        await DisconnectAsync(keepHint: false);
+        await DisconnectAsync(restoreInterference: false);
         await ConnectAsync(true);
         // Returns false if the new connection did not reach Running.
         return S.Core.State == CoreState.Running;

@@ -433,14 +433,14 @@ public partial class MainWindow
             proxyPort = S.Core.LocalPort;
         }
 
-        var result = await LiteVpn.Net.SubscriptionFetcher.FetchAsync(url, viaProxyPort: proxyPort);
+        var result = await LiteVpn.Net.SubscriptionFetcher.FetchAsync(url, false, proxyPort);
         // A new link that fails is retried once through the running tunnel. Certificate failures
         // are not retried, since only the confirmation below can change their outcome. The retry
         // is adopted if it succeeds or reaches a certificate error. Its port then also serves the
         // trust-anyway fetch and sets UpdateViaProxy on the new subscription.
         if (existingSub == null && result.Error != null && !result.CertificateError && coreRunning)
         {
-            var retry = await LiteVpn.Net.SubscriptionFetcher.FetchAsync(url, viaProxyPort: S.Core.LocalPort);
+            var retry = await LiteVpn.Net.SubscriptionFetcher.FetchAsync(url, false, S.Core.LocalPort);
             if (retry.Error == null || retry.CertificateError)
             {
                 result = retry;
@@ -459,7 +459,7 @@ public partial class MainWindow
                 return;
             // The trust-anyway fetch keeps proxyPort, so it takes the same route that produced the
             // certificate error.
-            result = await LiteVpn.Net.SubscriptionFetcher.FetchAsync(url, ignoreCertificateErrors: true, viaProxyPort: proxyPort);
+            result = await LiteVpn.Net.SubscriptionFetcher.FetchAsync(url, ignoreCertificateErrors: true, proxyPort: proxyPort);
         }
         if (result.Error != null)
         {

@@ -508,7 +508,7 @@ namespace LiteVpn.Views
 
             // Disconnect before starting the new process. The argument tells it whether to connect
             // again.
-            if (running) await DisconnectAsync(offerRestore: false);
+            if (running) await DisconnectAsync(restoreInterference: false);
 
             try
             {
@@ -576,12 +576,13 @@ namespace LiteVpn.Views
         private void BtnDiag_Click(object sender, RoutedEventArgs e) => RunDiagnosticsIntoUi(verbose: true);
 
         /// <summary>Прогоняет диагностику и выводит результат плашками.</summary>
-        private async void RunDiagnosticsIntoUi(bool verbose = false)
+        private async void RunDiagnosticsIntoUi(bool verbose = false, bool withTest = true)
         {
             // The synchronous checks are shown at once. The list is shown again once the DNS check
-            // has finished.
+            // has finished. Without withTest the DNS check, which goes to the network, is skipped.
             var items = Diagnostics.Run(S.Settings);
             ShowDiagnostics(items);
+            if (!withTest) return;
 
             var geo = await DnsCheck.RunAsync();
             items.AddRange(geo);
@@ -611,6 +612,9 @@ namespace LiteVpn.Views
                 ? ""
                 : (issues.Count == 0 ? "Проверено: " : "Остальное в порядке: ") + string.Join(", ", ok) + ".";
         }
+
+        /// <summary>Итог после проверки DNS: список показывается заново вместе с её пунктами.</summary>
+        private void FinishDiagnostics(List<DiagItem> items) => ShowDiagnostics(items);
 
         private void BtnDiagAction_Click(object sender, RoutedEventArgs e)
         {
@@ -678,14 +682,14 @@ namespace LiteVpn.Views
             {
                 var progress = new Progress<SpeedResult>(r =>
                 {
-                    if (!finished) ShowSpeed(Format(r, final: true));
+                    if (!finished) ShowSpeed(Format(r, running: true));
                 });
                 var result = await SpeedTest.RunAsync(S.Core.LocalPort, progress, cts.Token);
                 finished = true;
                 // Only when both directions failed. A single negative value is still formatted.
                 ShowSpeed(result.DownMbps < 0 && result.UpMbps < 0
                     ? "Измерить не удалось — туннель не пропустил проверочный трафик."
-                    : Format(result, final: false));
+                    : Format(result, running: false));
             }
             catch (OperationCanceledException)
             {

@@ -159,7 +159,7 @@ public partial class MainWindow
     }
 
     /// Одно значение выпадающего списка процессов.
-    private sealed record ProcOption(string Name, string Text);
+    private sealed record ProcOption(string? Name, string Text);
 
     /// Одно значение выпадающего списка уровня журнала.
     private sealed record LevelOption(LogLevel Level, string Text);

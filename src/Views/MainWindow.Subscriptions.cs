@@ -27,7 +27,7 @@ public partial class MainWindow : Window
         if (!PromptWindow.ShowConfirm(this, $"Удалить подписку «{sub.Remarks}»?", details + "Ссылку на подписку можно будет добавить снова.", "Удалить подписку", destructive: true)) return;
 
         // This runs after the confirmation and before the profiles are removed.
-        if (touchesActive) await DisconnectAsync(forUi: true);
+        if (touchesActive) await DisconnectAsync();
 
         foreach (var profile in mine) S.Profiles.Remove(profile);
         S.Subscriptions.Remove(sub);
@@ -54,7 +54,7 @@ public partial class MainWindow : Window
         {
             var warn = "Это не похоже на ссылку. Нужна ссылка https:// на подписку или vless://, vmess://, trojan://, ss:// на сервер.";
             if (fromEmptyCard) ShowEmptyLinkError(warn);
-            else ShowNotice("Ссылок не найдено.", detail: warn, level: "warn");
+            else ShowNotice("Ссылок не найдено.", detail: warn, style: "warn");
             return;
         }
 
@@ -115,11 +115,11 @@ public partial class MainWindow : Window
                 ? "Параметры используемого сервера обновились — переподключитесь, чтобы применить их."
                 : detail + " Параметры используемого сервера обновились.";
             ShowNotice(headline, detail, action: "Переподключить", onAction: () => _ = ReconnectAsync(),
-                level: result.Errors.Count > 0 ? "info" : "ok");
+                style: result.Errors.Count > 0 ? "info" : "ok");
         }
         else
         {
-            ShowNotice(headline, detail, level: result.Errors.Count > 0 ? "info" : "ok");
+            ShowNotice(headline, detail, style: result.Errors.Count > 0 ? "info" : "ok");
         }
     }
 
@@ -191,7 +191,7 @@ public partial class MainWindow : Window
             else
             {
                 S.Log.App(LogLevel.Info, $"Текущий сервер «{name}» удалён, серверов не осталось — отключаюсь.");
-                await DisconnectAsync(forUi: true);
+                await DisconnectAsync();
             }
         }
         else if (S.Core.State == CoreState.Running)

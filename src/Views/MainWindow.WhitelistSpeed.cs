@@ -200,6 +200,14 @@ public partial class MainWindow
         RefreshHomeNotices();
     }
 
+    /// <summary>Метка «есть обновление» у вкладки «Настройки» — в полном и в узком меню.</summary>
+    private void SyncNavUpdateBadges()
+    {
+        var shown = _hasPendingUpdateBadge ? Visibility.Visible : Visibility.Collapsed;
+        if (NavUpdateBadge != null) NavUpdateBadge.Visibility = shown;
+        if (NavUpdateDotCompact != null) NavUpdateDotCompact.Visibility = shown;
+    }
+
     private void BtnUpdateBadge_Click(object sender, RoutedEventArgs e)
         => TabSettings.IsChecked = true;
 
@@ -290,7 +298,7 @@ public partial class MainWindow
             if (wasRunning)
             {
                 TxtUpdateState.Text = "Останавливаем подключение…";
-                await DisconnectAsync(stopSystem: false);
+                await DisconnectAsync(restoreInterference: false);
                 // From here on the finally block reconnects if the process does not exit. This
                 // covers an install error, an exception, and the file-only path that returns
                 // normally.
@@ -454,6 +462,36 @@ public partial class MainWindow
         if (ChkWhitelistVideo != null)
             ChkWhitelistVideo.IsChecked = S.Settings.WhitelistVideoMode;
         UpdateWhitelistUi();
+    }
+
+    /// <summary>
+    /// Карточка «Списков»: видна в этом режиме. Пока по ссылке уже входили, вместо поля —
+    /// строка о том, сколько ссылка ещё живёт; «Заменить» снова открывает поле.
+    /// </summary>
+    private void UpdateWhitelistUi()
+    {
+        if (PanelWhitelist == null) return;
+        var whitelist = S.Settings.Mode == RunMode.Whitelist;
+        PanelWhitelist.Visibility = whitelist ? Visibility.Visible : Visibility.Collapsed;
+
+        // WhitelistLinkSince is set on the first join with a link and cleared when a new one is
+        // typed, so it marks a link that is in use.
+        var live = whitelist && S.WhitelistLink != null && S.WhitelistLinkSince != null && !_whitelistReplacingLink;
+        PanelWhitelistLive.Visibility = live ? Visibility.Visible : Visibility.Collapsed;
+        PanelWhitelistInput.Visibility = live ? Visibility.Collapsed : Visibility.Visible;
+        if (live)
+        {
+            var left = LinkLifetime - (DateTime.Now - S.WhitelistLinkSince!.Value);
+            TxtWhitelistLiveSub.Text = left <= TimeSpan.Zero
+                ? "Ссылка, скорее всего, уже истекла."
+                : $"Ссылка действует ещё {ApproxDuration(left)} — это ориентир.";
+        }
+
+        // The countdown is redrawn by the timer only while it is on screen.
+        if (live != _whitelistTimer.IsEnabled)
+        {
+            if (live) _whitelistTimer.Start(); else _whitelistTimer.Stop();
+        }
     }
 
     private void ChkWhitelistVideo_Changed(object sender, RoutedEventArgs e)
@@ -655,7 +693,7 @@ public partial class MainWindow
         }
 
         _userStopped = true;
-        await DisconnectAsync(stopSystem: true);
+        await DisconnectAsync();
         S.Stages.Ok(ConnectStage.Core, "ядро остановлено", -1);
         S.Stages.Fail(ConnectStage.Channel, "звонок завершился — ссылка устарела", -1);
         S.Stages.SkipAfter(ConnectStage.Channel);
@@ -677,6 +715,59 @@ public partial class MainWindow
         {
             _rejoinAttempt = 0;
         }
+    }
+
+    /// <summary>
+    /// Повторный вход в звонок по той же ссылке: пауза по лестнице RejoinDelaysSeconds, затем
+    /// подключение — пока вход не удастся, попытки не кончатся или человек не остановит.
+    /// </summary>
+    private async Task RejoinAsync()
+    {
+        // A later rejoin or a stop cancels this one's countdown.
+        _reconnectCts?.Cancel();
+        _reconnectCts = new CancellationTokenSource();
+        var token = _reconnectCts.Token;
+        _retryMaxAttempts = RejoinDelaysSeconds.Length;
+
+        // Ядро смотрит в порт звонка, которого больше нет: до нового входа снимаем обоих.
+        _uptimeTimer.Stop();
+        _probeTimer.Stop();
+        await S.Core.StopAsync();
+        await S.Joiner.StopAsync();
+        UpdateStatsPolling();
+
+        while (_rejoinAttempt < RejoinDelaysSeconds.Length)
+        {
+            // Read before the increment, so the first attempt waits RejoinDelaysSeconds[0].
+            var delay = RejoinDelaysSeconds[_rejoinAttempt];
+            _rejoinAttempt++;
+            S.Log.App(LogLevel.Warning, $"Звонок оборвался. Вход по той же ссылке через {delay} с " +
+                                        $"(попытка {_rejoinAttempt} из {RejoinDelaysSeconds.Length}).");
+            for (var remaining = delay; remaining > 0 && !token.IsCancellationRequested && !_userStopped; remaining--)
+            {
+                _retryRemainingSec = remaining;
+                UpdateConnectionUi();
+                try { await Task.Delay(TimeSpan.FromSeconds(1), token); }
+                catch (TaskCanceledException) { }
+            }
+            _retryRemainingSec = 0;
+            if (token.IsCancellationRequested || _userStopped) { UpdateConnectionUi(); return; }
+
+            await ConnectAsync(auto: true);
+            if (token.IsCancellationRequested || _userStopped) return;
+            // The counter is what the hero shows as "попытка N из 3"; once in, the retry is over.
+            if (S.Core.State == CoreState.Running)
+            {
+                _rejoinAttempt = 0;
+                UpdateConnectionUi();
+                return;
+            }
+        }
+
+        _rejoinAttempt = 0;
+        UpdateConnectionUi();
+        ShowNotice("Подключение через звонок прервалось.", "Вставьте новую ссылку на звонок.",
+            "Вставить ссылку", BeginReplaceWhitelistLink);
     }
 
     /// <summary>

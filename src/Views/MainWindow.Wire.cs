@@ -74,6 +74,31 @@ public partial class MainWindow
     }
 
     /// <summary>
+    /// Делает набор маршрутов активным: сохраняет выбор, обновляет строку маршрутов, меню в трее
+    /// и редактор и, если ядро работает на другом наборе, применяет его на ходу.
+    /// </summary>
+    private async Task ApplyRoutingAsync(string routingId)
+    {
+        var routing = S.Routings.FirstOrDefault(r => r.Id == routingId);
+        if (routing == null) return;
+        if (S.Settings.ActiveRoutingId != routingId)
+        {
+            S.Settings.ActiveRoutingId = routingId;
+            S.SaveSettings();
+        }
+        // Chosen from the tray or the route menu, the editor still shows the previous set.
+        if (_editingRouting?.Id != routingId) RefreshRoutingEditor();
+        RenderRouteRow();
+        UpdateConnectionUi();
+
+        // The running core is compared, not the old setting: after a delete the setting already
+        // points at the new set while the core still runs the removed one. While connecting,
+        // ReconcileLiveAsync picks the change up once the attempt ends.
+        if (S.Core.State == CoreState.Running && S.Core.RunningRoutingId != routingId)
+            ShowRoutingNotice(await ApplyLiveAsync($"Набор «{routing.Name}»"));
+    }
+
+    /// <summary>
     /// Проверить прямую связь с выбранным сервером — в обход VPN.
     /// </summary>
     private async void BtnProbe_Click(object sender, RoutedEventArgs e)

@@ -494,7 +494,7 @@ namespace LiteVpn.Views
             _retryRemainingSec = 0;
             _reconnectCts?.Cancel();
 
-            await DisconnectAsync(silent: true);
+            await DisconnectAsync();
             // When both apply, the retry message wins.
             if (wasRetrying)
                 S.Log.App(LogLevel.Info, "Автоматическое переподключение отменено.");

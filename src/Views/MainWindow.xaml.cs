@@ -10,7 +10,6 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Threading;
 using LiteVpn.Core;
-using LiteVpn.Infrastructure;
 using LiteVpn.Models;
 using LiteVpn.Net;
 using LiteVpn.Services;
@@ -46,6 +45,203 @@ public partial class MainWindow : System.Windows.Window
     private AppState S { get; }
 
     /// <summary>
+    /// Raised while code fills controls, so their change handlers neither save nor apply.
+    /// </summary>
+    private bool _initialising;
+    /// <summary>
+    /// Set when the user stops; an attempt or a countdown still awaiting checks it when it resumes.
+    /// </summary>
+    private bool _userStopped;
+    private IReadOnlyList<InterferenceFinding> _interference = [];
+    private readonly LevelCounts _counts = new();
+    private readonly System.Collections.ObjectModel.ObservableCollection<LogRow> _logRows = new();
+    private readonly System.Collections.ObjectModel.ObservableCollection<ConnRow> _connRows = new();
+    private readonly System.Collections.ObjectModel.ObservableCollection<RuleRow> _ruleRows = new();
+    /// <summary>
+    /// Filled off the UI thread; FlushLogUi empties them.
+    /// </summary>
+    private readonly System.Collections.Concurrent.ConcurrentQueue<LogEntry> _pendingLogs = new();
+    private readonly System.Collections.Concurrent.ConcurrentQueue<ConnectionEvent> _pendingConns = new();
+    private readonly HashSet<string> _seenPrograms = new(StringComparer.OrdinalIgnoreCase);
+    private List<UpdateAsset> _repairFiles = new();
+    /// <summary>
+    /// Subscription id to the reason its last update failed.
+    /// </summary>
+    private readonly Dictionary<string, string> _subErrors = new();
+    private string _logQuery = "";
+    /// <summary>
+    /// Debug means no level filter.
+    /// </summary>
+    private LogLevel _logFilter = LogLevel.Debug;
+    private int _stageReasonAnchorIndex = -1;
+    private int _hoveredPillar = -1;
+    /// <summary>
+    /// Starts outside the 0..1 range, so the first SetHeroDim always applies.
+    /// </summary>
+    private double _lastHeroDim = -1;
+    private string? _lastQuickActionPresetId;
+    // The timers exist before InitializeComponent, whose events can already reach them.
+    private readonly DispatcherTimer _uptimeTimer = new() { Interval = TimeSpan.FromSeconds(1) };
+    private readonly DispatcherTimer _statsTimer = new() { Interval = TimeSpan.FromSeconds(1) };
+    /// <summary>
+    /// Repeats the server and Windows checks every 30 s, as the stage texts promise.
+    /// </summary>
+    private readonly DispatcherTimer _probeTimer = new() { Interval = TimeSpan.FromSeconds(30) };
+    private readonly DispatcherTimer _interferenceTimer = new() { Interval = TimeSpan.FromSeconds(10) };
+    private readonly DispatcherTimer _whitelistTimer = new() { Interval = TimeSpan.FromSeconds(30) };
+    private readonly DispatcherTimer _noticeTimer = new() { Interval = TimeSpan.FromSeconds(8) };
+
+    public MainWindow()
+    {
+        S = App.State;
+        _initialising = true;
+        InitializeComponent();
+
+        ListLogs.ItemsSource = _logRows;
+        ListConnections.ItemsSource = _connRows;
+        ListRules.ItemsSource = _ruleRows;
+        CmbLogLevel.ItemsSource = new[]
+        {
+            new LevelOption(LogLevel.Debug, "Все записи"),
+            new LevelOption(LogLevel.Info, "Без отладки"),
+            new LevelOption(LogLevel.Warning, "Предупреждения и ошибки"),
+            new LevelOption(LogLevel.Error, "Только ошибки"),
+        };
+        CmbLogLevel.SelectedIndex = 0;
+        CmbQuickAction.ItemsSource = new[]
+        {
+            new FallbackChoice("proxy", "Через VPN"),
+            new FallbackChoice("direct", "Напрямую"),
+            new FallbackChoice("block", "Блокировать"),
+        };
+
+        // Log lines and connections arrive off the UI thread and wait in the queues; this timer
+        // draws them.
+        var logTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(500) };
+        logTimer.Tick += (_, _) => FlushLogUi();
+        logTimer.Start();
+        _statsTimer.Tick += OnStatsTick;
+        _uptimeTimer.Tick += (_, _) => UpdateUptime();
+
+        S.Core.StateChanged += OnCoreStateChanged;
+        S.Core.Crashed += OnCoreCrashed;
+        S.Log.Entry += OnLogEntry;
+        S.Log.Connection += OnConnectionEvent;
+        _stagesChangedHandler = () => Dispatcher.BeginInvoke(new Action(UpdateStageUi));
+        S.Stages.Changed += _stagesChangedHandler;
+        _themeChangedHandler = UpdateThemeIcon;
+        Theme.Changed += _themeChangedHandler;
+        // Windows raises this off the UI thread; only a wake-up from sleep matters.
+        _powerModeHandler = (_, e) =>
+        {
+            if (e.Mode == Microsoft.Win32.PowerModes.Resume)
+                Dispatcher.BeginInvoke(new Func<Task>(OnPowerResumeAsync));
+        };
+        Microsoft.Win32.SystemEvents.PowerModeChanged += _powerModeHandler;
+
+        SizeChanged += (_, _) => { UpdateHeroStageMetrics(); PositionStageReason(); };
+        StateChanged += (_, _) => { UpdateStatsPolling(); UpdateInterferenceUi(); };
+        IsVisibleChanged += (_, _) => { UpdateStatsPolling(); UpdateInterferenceUi(); };
+
+        LoadSettingsIntoUi();
+        SetupTray();
+        InitInterference();
+        InitWhitelist();
+        RefreshServers();
+        RefreshRoutingEditor();
+        RefreshApps();
+        RefreshProcessFilter();
+        ReloadLogView();
+        _initialising = false;
+
+        Tab_Checked(this, new RoutedEventArgs());
+        UpdateConnectionUi();
+    }
+
+    /// <summary>
+    /// Запуск сразу в трей: окно не показывается, пока его не позовут из значка.
+    /// </summary>
+    public void StartHidden()
+    {
+        // Without a tray icon a hidden window could not be reached again, so it is shown instead.
+        if (_tray is null)
+        {
+            Show();
+            return;
+        }
+        ShowInTaskbar = false;
+    }
+
+    /// <summary>
+    /// Работа, которая ждёт первой отрисовки окна: диагностика, автоподключение и тихая проверка
+    /// обновлений.
+    /// </summary>
+    public void QueueStartupTasks()
+    {
+        Dispatcher.BeginInvoke(DispatcherPriority.ApplicationIdle, new Func<Task>(async () =>
+        {
+            RunDiagnosticsIntoUi();
+            // A relaunch asked to reconnect, or the setting asks to connect on start. Either way
+            // nobody is at the screen to answer a question, hence auto.
+            if (App.ConnectRequested || S.Settings.ConnectOnStart)
+                await ConnectAsync(auto: true);
+            try { await CheckUpdatesQuietlyAsync(); }
+            catch (Exception ex) { S.Log.App(LogLevel.Info, "Проверка обновлений: " + ex.Message); }
+        }));
+    }
+
+    protected override void OnClosed(EventArgs e)
+    {
+        S.Core.StateChanged -= OnCoreStateChanged;
+        S.Core.Crashed -= OnCoreCrashed;
+        S.Log.Entry -= OnLogEntry;
+        S.Log.Connection -= OnConnectionEvent;
+        S.Stages.Changed -= _stagesChangedHandler;
+        Theme.Changed -= _themeChangedHandler;
+        Microsoft.Win32.SystemEvents.PowerModeChanged -= _powerModeHandler;
+        base.OnClosed(e);
+    }
+
+    /// <summary>
+    /// Вкладки бокового меню: видна страница отмеченной вкладки, остальные спрятаны.
+    /// </summary>
+    private void Tab_Checked(object sender, RoutedEventArgs e)
+    {
+        var pages = new (RadioButton? Tab, FrameworkElement? Page)[]
+        {
+            (TabConnect, PageConnect), (TabServers, PageServers), (TabRouting, PageRouting),
+            (TabApps, PageApps), (TabLogs, PageLogs), (TabSettings, PageSettings),
+        };
+        // Checked also comes while InitializeComponent is still building the window; the
+        // constructor calls this again once every page exists.
+        if (pages.Any(p => p.Tab is null || p.Page is null)) return;
+        foreach (var (tab, page) in pages)
+            page!.Visibility = tab!.IsChecked == true ? Visibility.Visible : Visibility.Collapsed;
+
+        // The journal drops what arrives while its page is hidden, so it is read again on entry.
+        if (TabLogs.IsChecked == true) ReloadLogView();
+        UpdateStatsPolling();
+        UpdateInterferenceUi();
+    }
+
+    private void TitleBar_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
+    {
+        DragMove();
+    }
+
+    /// <summary>
+    /// Число и слово в нужной форме: «1 программа», «3 программы», «5 программ».
+    /// </summary>
+    private static string Plural(int n, string one, string few, string many)
+    {
+        var mod100 = n % 100;
+        var mod10 = n % 10;
+        if (mod10 == 1 && mod100 != 11) return n + " " + one;
+        if (mod10 is >= 2 and <= 4 && mod100 is not (>= 12 and <= 14)) return n + " " + few;
+        return n + " " + many;
+    }
+
+    /// <summary>
     /// This flag is true only while RefreshApps sets the mode radios from settings.
     /// </summary>
     private bool _appsInitialising;
@@ -75,12 +271,7 @@ public partial class MainWindow : System.Windows.Window
     private bool _zapretPromptPending;
     private bool _interferenceCardWanted;
     private InterferenceHint _interferenceHint = InterferenceHint.None;
-    private int _logMatched;
-    private int _connMatched;
-    private int _connTotal;
-    private string _programFilter = "";
     private bool _fallbackInitialising;
-    private bool _routingViewInitialising;
     private System.Windows.Threading.DispatcherTimer? _routingNoticeTimer;
     private bool _softwareRenderAtStart;
     private bool _geoUpdateBusy;
@@ -103,7 +294,6 @@ public partial class MainWindow : System.Windows.Window
     private Forms.ToolStripMenuItem? _trayRoutes;
     private Forms.ToolStripMenuItem? _trayElevate;
     private Forms.ToolStripSeparator? _trayAdminSeparator;
-    private RoutingProfile? _editingRouting;
     private TrafficSample? _lastSample;
     private DateTime _lastSampleAt;
     private bool _reallyExit;
@@ -137,45 +327,22 @@ public partial class MainWindow : System.Windows.Window
     internal Border NavUpdateBadge = null!;
     internal Border NavUpdateDotCompact = null!;
     internal TextBlock TxtSidebarVersion = null!;
-    internal RadioButton TabConnect = null!;
     internal System.Windows.Shapes.Ellipse NavDot = null!;
-    internal RadioButton TabServers = null!;
     internal TextBlock NavServersCount = null!;
-    internal RadioButton TabRouting = null!;
     internal RadioButton TabApps = null!;
-    internal RadioButton TabLogs = null!;
     internal ScrollViewer PageConnect = null!;
     internal Grid PageConnectRoot = null!;
-    internal Border CardCaptcha = null!;
     internal TextBlock TxtCaptchaHint = null!;
     internal Button BtnCaptchaOpen = null!;
-    internal Border CardAdmin = null!;
-    internal TextBlock TxtCardAdminTitle = null!;
-    internal TextBlock TxtCardAdminBody = null!;
-    internal Button BtnCardAdminStayOrdinary = null!;
-    internal Border CardInterference = null!;
     internal TextBlock TxtInterferenceHint = null!;
     internal Button BtnInterferenceStop = null!;
     internal Button BtnInterferenceIgnore = null!;
-    internal Border CardUpdate = null!;
-    internal TextBlock TxtUpdateCardTitle = null!;
-    internal TextBlock TxtUpdateCardBody = null!;
-    internal Border CardMigration = null!;
-    internal TextBlock TxtMigrationCardBody = null!;
-    internal StackPanel PanelNoticeOverflow = null!;
-    internal TextBlock TxtNoticeOverflow = null!;
     internal ColumnDefinition ColConfigRight = null!;
-    internal Border Hero = null!;
     internal System.Windows.Shapes.Rectangle HeroDim = null!;
-    internal Grid HeroTopRow = null!;
     internal System.Windows.Shapes.Ellipse HeroDotGlow = null!;
     internal System.Windows.Shapes.Ellipse HeroDot = null!;
     internal TextBlock TxtHeroCaption = null!;
     internal TextBlock TxtHeroSession = null!;
-    internal StackPanel HeroCopyPanel = null!;
-    internal TextBlock TxtStatus = null!;
-    internal TextBlock TxtStatusSub = null!;
-    internal WrapPanel HeroControlsPanel = null!;
     internal Button BtnPower = null!;
     internal Button BtnHeroCustom = null!;
     internal System.Windows.Shapes.Path IconHeroCustom = null!;
@@ -186,12 +353,10 @@ public partial class MainWindow : System.Windows.Window
     internal System.Windows.Shapes.Path IconStageAction = null!;
     internal TextBlock TxtStageAction = null!;
     internal Button BtnHeroLink = null!;
-    internal LiteVpn.Views.Controls.BeamStage Beam = null!;
     internal Popup PillarTipPopup = null!;
     internal TextBlock TxtPillarTipTitle = null!;
     internal TextBlock TxtPillarTipBody = null!;
     internal TextBlock TxtPillarTipStatus = null!;
-    internal StackPanel StageReasonPanel = null!;
     internal System.Windows.Shapes.Path IconStageReason = null!;
     internal TextBlock TxtStageReason = null!;
     internal TextBlock TxtStageReasonSep = null!;
@@ -200,12 +365,9 @@ public partial class MainWindow : System.Windows.Window
     internal Button BtnServerRow = null!;
     internal Border FlagGlobeTile = null!;
     internal LiteVpn.Views.Controls.FlagView FlagServer = null!;
-    internal Button BtnProbe = null!;
     internal TextBlock TxtServerName = null!;
     internal TextBlock TxtServerDetails = null!;
-    internal TextBlock TxtProbe = null!;
     internal StackPanel PanelModeConfig = null!;
-    internal RadioButton ModeProxy = null!;
     internal RadioButton ModeTun = null!;
     internal RadioButton ModeWhitelist = null!;
     internal RadioButton ModeManual = null!;
@@ -239,7 +401,6 @@ public partial class MainWindow : System.Windows.Window
     internal TextBlock TxtLatencyUnit = null!;
     internal TextBlock TxtLatencyAgo = null!;
     internal TextBlock TxtSpeedResult = null!;
-    internal Expander ExpConnDetails = null!;
     internal TextBlock TxtDetailCol1Label = null!;
     internal TextBlock TxtDetailCol1Val = null!;
     internal TextBlock TxtDetailCol2Label = null!;
@@ -261,7 +422,6 @@ public partial class MainWindow : System.Windows.Window
     internal Grid EmptyState = null!;
     internal TextBox TxtEmptyLink = null!;
     internal TextBlock TxtEmptyError = null!;
-    internal Grid PageRouting = null!;
     internal TextBlock TxtRoutingDesc = null!;
     internal ComboBox CmbRoutingEdit = null!;
     internal Button BtnSetActions = null!;
@@ -280,7 +440,6 @@ public partial class MainWindow : System.Windows.Window
     internal RadioButton RbRoutingExpert = null!;
     internal Border BorderRoutingNotice = null!;
     internal System.Windows.Shapes.Ellipse DotRoutingNotice = null!;
-    internal TextBlock TxtRoutingNotice = null!;
     internal Button BtnRoutingNoticeClose = null!;
     internal ScrollViewer ScrollRouting = null!;
     internal StackPanel PanelRoutingSimple = null!;
@@ -331,7 +490,6 @@ public partial class MainWindow : System.Windows.Window
     internal Border PanelAppsAllNote = null!;
     internal ItemsControl ListApps = null!;
     internal TextBlock TxtAppsNoMatch = null!;
-    internal StackPanel AppsEmpty = null!;
     internal TextBlock TxtAppsEmpty = null!;
     internal TextBlock TxtAppsEmptyHint = null!;
     internal Button BtnAppsAddEmpty = null!;
