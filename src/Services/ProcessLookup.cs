@@ -28,6 +28,17 @@ public static class ProcessLookup
 
     public static string? For(int localPort, bool udp)
     {
+        try
+        {
+            if (PidFor(localPort, udp) is not { } pid) return null;
+            lock (Gate) return NameOf(pid);
+        }
+        catch { return null; }
+    }
+
+    /// <summary>PID владельца локального порта; null — не найден.</summary>
+    public static int? PidFor(int localPort, bool udp)
+    {
         // Ports outside 1..65535 return null without touching the tables.
         if (localPort <= 0 || localPort > 65535) return null;
         try
@@ -43,7 +54,7 @@ public static class ProcessLookup
                     Refresh();
                     if (!map.TryGetValue(localPort, out pid)) return null;
                 }
-                return NameOf(pid);
+                return pid;
             }
         }
         catch { return null; }
