@@ -44,6 +44,14 @@ public sealed class AppState
                 Routings.Insert(Math.Min(i, Routings.Count), defaults[i]);
     }
 
+    public void SaveAll()
+    {
+        SaveSettings();
+        SaveProfiles();
+        SaveSubscriptions();
+        SaveRoutings();
+    }
+
     public void SaveSettings() => Storage.Save(Paths.SettingsFile, Settings);
     public void SaveProfiles() => Storage.Save(Paths.ProfilesFile, Profiles);
     public void SaveSubscriptions() => Storage.Save(Paths.SubscriptionsFile, Subscriptions);
