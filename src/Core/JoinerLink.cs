@@ -41,7 +41,7 @@ public sealed partial class JoinerLink
         return platform is { } p
             ? new JoinerLink(uri.AbsoluteUri, p, null)
             : new JoinerLink(uri.AbsoluteUri, lastPlatform,
-                $"Сервис по ссылке не узнан — подключаюсь как к {DisplayName(lastPlatform)}.");
+                $"Сервис по адресу не узнан — пробуем как {DisplayName(lastPlatform)}.");
     }
 
     /// <summary>SOCKS-профиль на порт joiner'а: главный выход ядра и подпись в окне.</summary>
