@@ -15,11 +15,17 @@ public sealed class AppState
 
     public LogService Log { get; } = new();
     public ConnectionStages Stages { get; } = new();
+    public JoinerController Joiner { get; }
+
+    /// <summary>Ссылка на звонок для режима «Списки»; только в памяти.</summary>
+    public JoinerLink? WhitelistLink { get; set; }
 
     /// <summary>Когда ссылка на звонок впервые пошла в дело; только в памяти.</summary>
     public DateTime? WhitelistLinkSince { get; set; }
     /// <summary>Начало текущего входа в звонок; только в памяти.</summary>
     public DateTime? WhitelistStartedAt { get; set; }
+
+    public AppState() => Joiner = new JoinerController(Log);
 
     public ProfileItem? ActiveProfile => Profiles.FirstOrDefault(p => p.Id == Settings.ActiveProfileId);
 
