@@ -14,7 +14,10 @@ public sealed class AppState
     public List<RoutingProfile> Routings { get; private set; } = DefaultRouting.BuildAll();
 
     public LogService Log { get; } = new();
+    public XrayController Core { get; }
     public ConnectionStages Stages { get; } = new();
+
+    public AppState() => Core = new(Log);
 
     /// <summary>Когда ссылка на звонок впервые пошла в дело; только в памяти.</summary>
     public DateTime? WhitelistLinkSince { get; set; }
