@@ -21,14 +21,16 @@ public sealed class AppState
     /// <summary>Ссылка на звонок для режима «Списки»; только в памяти.</summary>
     public JoinerLink? WhitelistLink { get; set; }
 
-    public AppState() => Core = new(Log);
-
     /// <summary>Когда ссылка на звонок впервые пошла в дело; только в памяти.</summary>
     public DateTime? WhitelistLinkSince { get; set; }
     /// <summary>Начало текущего входа в звонок; только в памяти.</summary>
     public DateTime? WhitelistStartedAt { get; set; }
 
-    public AppState() => Joiner = new JoinerController(Log);
+    public AppState()
+    {
+        Core = new(Log);
+        Joiner = new JoinerController(Log);
+    }
 
     public ProfileItem? ActiveProfile => Profiles.FirstOrDefault(p => p.Id == Settings.ActiveProfileId);
 
