@@ -35,6 +35,12 @@ public partial class MainWindow : Window
         _noticeAction2?.Invoke();
     }
 
+    private void BtnNoticeClose_Click(object sender, RoutedEventArgs e)
+    {
+        _noticeTimer.Stop();
+        NoticeBar.Visibility = Visibility.Collapsed;
+    }
+
     /// <summary>
     /// Полоска уведомления внизу окна: заголовок, пояснение и до двух кнопок. style — "ok",
     /// "info" или "warn": предупреждение висит, пока его не закроют, остальное скрывается само.
@@ -42,20 +48,11 @@ public partial class MainWindow : Window
     private void ShowNotice(string title, string? detail = null, string? action = null, Action? onAction = null,
         string style = "info", string? action2 = null, Action? onAction2 = null)
     {
-        // The close button and the auto-hide are wired once, on the first notice.
+        // The auto-hide is wired once, on the first notice.
         if (!_noticeTimerWired)
         {
             _noticeTimerWired = true;
-            _noticeTimer.Tick += (_, _) =>
-            {
-                _noticeTimer.Stop();
-                NoticeBar.Visibility = Visibility.Collapsed;
-            };
-            BtnNoticeClose.Click += (_, _) =>
-            {
-                _noticeTimer.Stop();
-                NoticeBar.Visibility = Visibility.Collapsed;
-            };
+            _noticeTimer.Tick += (_, _) => BtnNoticeClose_Click(this, new RoutedEventArgs());
         }
 
         _noticeAction = onAction;
@@ -68,7 +65,7 @@ public partial class MainWindow : Window
         BtnNoticeAction.Visibility = action is null ? Visibility.Collapsed : Visibility.Visible;
         BtnNoticeAction2.Content = action2;
         BtnNoticeAction2.Visibility = action2 is null ? Visibility.Collapsed : Visibility.Visible;
-        IconNotice.SetResourceReference(System.Windows.Shapes.Shape.FillProperty,
+        IconNotice.SetResourceReference(System.Windows.Shapes.Shape.StrokeProperty,
             style switch { "ok" => "B.Ok", "warn" => "B.Warn", _ => "B.Accent" });
         NoticeBar.Visibility = Visibility.Visible;
 

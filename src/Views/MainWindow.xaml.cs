@@ -143,6 +143,8 @@ public partial class MainWindow : System.Windows.Window
         StateChanged += (_, _) => { UpdateStatsPolling(); UpdateInterferenceUi(); };
         IsVisibleChanged += (_, _) => { UpdateStatsPolling(); UpdateInterferenceUi(); };
 
+        // A trace left on in the settings goes on again before the banner shows its file.
+        S.Log.SetTrace(S.Settings.DebugTrace);
         LoadSettingsIntoUi();
         SetupTray();
         InitInterference();
@@ -173,13 +175,14 @@ public partial class MainWindow : System.Windows.Window
     }
 
     /// <summary>
-    /// Работа, которая ждёт первой отрисовки окна: диагностика, автоподключение и тихая проверка
-    /// обновлений.
+    /// Работа, которая ждёт первой отрисовки окна: чистка старых журналов, диагностика,
+    /// автоподключение и тихая проверка обновлений.
     /// </summary>
     public void QueueStartupTasks()
     {
         Dispatcher.BeginInvoke(DispatcherPriority.ApplicationIdle, new Func<Task>(async () =>
         {
+            S.Log.Cleanup(S.Settings.LogRetentionDays);
             RunDiagnosticsIntoUi();
             // A relaunch asked to reconnect, or the setting asks to connect on start. Either way
             // nobody is at the screen to answer a question, hence auto.

@@ -1,0 +1,30 @@
+using LiteVpn.Models;
+using LiteVpn.Services;
+using Xunit;
+
+namespace LiteVpn.Tests;
+
+public sealed class RoutingSimpleViewTests
+{
+    [Fact]
+    public void QuickAddReducesAUrlToItsHostAndRefusesRepeatsAndNonSites()
+    {
+        var profile = DefaultRouting.ExceptRu();
+
+        var added = RoutingSimpleView.QuickAdd(profile, "https://www.example.com:8443/page?x=1", "proxy");
+
+        Assert.True(added.Added);
+        Assert.Equal("example.com", added.Normalized);
+        int at = profile.Rules.FindIndex(r => r.Domain?.Contains("domain:example.com") == true);
+        Assert.Equal("proxy", profile.Rules[at].OutboundTag);
+        Assert.True(at < profile.Rules.FindLastIndex(r => r.IsCatchAll));
+
+        var again = RoutingSimpleView.QuickAdd(profile, "example.com", "proxy");
+        Assert.False(again.Added);
+        Assert.Contains("уже есть", again.Message);
+
+        int rules = profile.Rules.Count;
+        Assert.False(RoutingSimpleView.QuickAdd(profile, "не сайт", "direct").Added);
+        Assert.Equal(rules, profile.Rules.Count);
+    }
+}
