@@ -8,7 +8,7 @@ using Xunit;
 
 namespace LiteVpn.Tests;
 
-/// <summary>The core controller against the stand-in core (stubs/xray.exe, copied to core/xray.exe).</summary>
+/// <summary>The core controller against the stand-in core, copied to where the program looks for its core.</summary>
 public sealed class CoreControllerTests : IDisposable
 {
     readonly string _dir = Directory.CreateTempSubdirectory("luch-core-").FullName;
@@ -18,6 +18,8 @@ public sealed class CoreControllerTests : IDisposable
     public CoreControllerTests()
     {
         Paths.DataDirOverride = _dir;
+        Directory.CreateDirectory(Paths.CoreDir);
+        File.Copy(Path.Combine(AppContext.BaseDirectory, "stubs", "xray.exe"), Paths.XrayExe, overwrite: true);
         _s = new AppState();
         _s.Load();
         _s.Profiles.Add(_server);
@@ -31,6 +33,7 @@ public sealed class CoreControllerTests : IDisposable
         _s.Core.StopAsync().GetAwaiter().GetResult();
         Environment.SetEnvironmentVariable("XRAY_STUB_EXIT", null);
         Environment.SetEnvironmentVariable("XRAY_STUB_TUN_TAKEN", null);
+        File.Delete(Paths.XrayExe);
         Paths.DataDirOverride = null;
         Directory.Delete(_dir, recursive: true);
     }
