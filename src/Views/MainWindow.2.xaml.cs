@@ -92,6 +92,9 @@ public partial class MainWindow : Window
         TxtAppsDetail.SetResourceReference(TextBlock.ForegroundProperty, warn ? "B.Warn" : "B.TextFaint");
     }
 
+    /// <summary>Карточка «Приложения» на главной ведёт на их вкладку.</summary>
+    private void BtnAppsCard_Click(object sender, RoutedEventArgs e) => TabApps.IsChecked = true;
+
     string AppsDetail(int enabled)
     {
         string count = Plural(enabled, "программа", "программы", "программ");
