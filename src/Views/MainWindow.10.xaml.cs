@@ -65,8 +65,8 @@ public partial class MainWindow : Window
         BtnNoticeAction.Visibility = action is null ? Visibility.Collapsed : Visibility.Visible;
         BtnNoticeAction2.Content = action2;
         BtnNoticeAction2.Visibility = action2 is null ? Visibility.Collapsed : Visibility.Visible;
-        IconNotice.SetResourceReference(System.Windows.Shapes.Shape.StrokeProperty,
-            style switch { "ok" => "B.Ok", "warn" => "B.Warn", _ => "B.Accent" });
+        var iconKey = style switch { "ok" => "B.Ok", "warn" => "B.Warn", _ => "B.Accent" };
+        IconNotice.SetResourceReference(System.Windows.Shapes.Shape.StrokeProperty, iconKey);
         NoticeBar.Visibility = Visibility.Visible;
 
         // A new notice restarts the countdown, so it gets its full time on screen.
