@@ -14,6 +14,7 @@ public sealed class AppState
     public List<RoutingProfile> Routings { get; private set; } = DefaultRouting.BuildAll();
 
     public LogService Log { get; } = new();
+    public XrayController Core { get; }
     public ConnectionStages Stages { get; } = new();
     public JoinerController Joiner { get; }
 
@@ -25,7 +26,11 @@ public sealed class AppState
     /// <summary>Начало текущего входа в звонок; только в памяти.</summary>
     public DateTime? WhitelistStartedAt { get; set; }
 
-    public AppState() => Joiner = new JoinerController(Log);
+    public AppState()
+    {
+        Core = new(Log);
+        Joiner = new(Log);
+    }
 
     public ProfileItem? ActiveProfile => Profiles.FirstOrDefault(p => p.Id == Settings.ActiveProfileId);
 
