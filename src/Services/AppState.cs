@@ -16,13 +16,21 @@ public sealed class AppState
     public LogService Log { get; } = new();
     public XrayController Core { get; }
     public ConnectionStages Stages { get; } = new();
+    public JoinerController Joiner { get; }
 
-    public AppState() => Core = new(Log);
+    /// <summary>Ссылка на звонок для режима «Списки»; только в памяти.</summary>
+    public JoinerLink? WhitelistLink { get; set; }
 
     /// <summary>Когда ссылка на звонок впервые пошла в дело; только в памяти.</summary>
     public DateTime? WhitelistLinkSince { get; set; }
     /// <summary>Начало текущего входа в звонок; только в памяти.</summary>
     public DateTime? WhitelistStartedAt { get; set; }
+
+    public AppState()
+    {
+        Core = new(Log);
+        Joiner = new(Log);
+    }
 
     public ProfileItem? ActiveProfile => Profiles.FirstOrDefault(p => p.Id == Settings.ActiveProfileId);
 
