@@ -29,7 +29,7 @@ public sealed class AppState
     public AppState()
     {
         Core = new(Log);
-        Joiner = new JoinerController(Log);
+        Joiner = new(Log);
     }
 
     public ProfileItem? ActiveProfile => Profiles.FirstOrDefault(p => p.Id == Settings.ActiveProfileId);

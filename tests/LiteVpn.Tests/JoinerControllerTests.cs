@@ -1,3 +1,4 @@
+using System.Text.Json.Nodes;
 using LiteVpn.Core;
 using LiteVpn.Models;
 using LiteVpn.Services;
@@ -15,16 +16,17 @@ public sealed class JoinerControllerTests : IDisposable
     public JoinerControllerTests()
     {
         Paths.DataDirOverride = _data;
-        var dir = AppContext.BaseDirectory;
-        while (!Directory.Exists(Path.Combine(dir, "stubs"))) dir = Path.GetDirectoryName(dir)!;
         Directory.CreateDirectory(Paths.CoreDir);
-        File.Copy(Path.Combine(dir, "stubs", "desktop-joiner.exe"), _exe, overwrite: true);
+        File.Copy(Path.Combine(AppContext.BaseDirectory, "stubs", "desktop-joiner.exe"), _exe, overwrite: true);
         _state = new AppState();
     }
 
     public void Dispose()
     {
+        _state.Core.StopAsync().Wait();
         _state.Joiner.StopAsync().Wait();
+        File.Delete(_exe);
+        File.Delete(Paths.XrayExe);
         Paths.DataDirOverride = null;
         Directory.Delete(_data, recursive: true);
     }
@@ -39,9 +41,16 @@ public sealed class JoinerControllerTests : IDisposable
         Assert.Null(JoinerLink.Parse("ссылки тут нет", WhitelistPlatform.Vk));
 
         Assert.True(await _state.Joiner.StartAsync(link, _state.Settings));
-        Assert.InRange(_state.Joiner.SocksPort, 1, 65535);
-        var profile = JoinerLink.AsProfile(link, _state.Joiner.SocksPort);
-        Assert.Equal(("127.0.0.1", _state.Joiner.SocksPort), (profile.Address, profile.Port));
+        var port = _state.Joiner.SocksPort;
+        Assert.InRange(port, 1, 65535);
+
+        File.Copy(Path.Combine(AppContext.BaseDirectory, "stubs", "xray.exe"), Paths.XrayExe, overwrite: true);
+        var settings = _state.Settings.Clone();
+        settings.Mode = RunMode.Whitelist;
+        settings.LocalPort = 20000 + Random.Shared.Next(20000);
+        Assert.True(await _state.Core.StartAsync(JoinerLink.AsProfile(link, port), _state.ActiveRouting, settings, _state.Profiles.ToList(), port));
+        var main = JsonNode.Parse(File.ReadAllText(Path.Combine(Paths.DataDir, "config.json")))!["outbounds"]![0]!;
+        Assert.Equal(("socks", port), ((string?)main["protocol"], (int)main["settings"]!["servers"]![0]!["port"]!));
     }
 
     [Fact]
