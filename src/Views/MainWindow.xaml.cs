@@ -10,7 +10,6 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Threading;
 using LiteVpn.Core;
-using LiteVpn.Infrastructure;
 using LiteVpn.Models;
 using LiteVpn.Net;
 using LiteVpn.Services;
@@ -46,6 +45,206 @@ public partial class MainWindow : System.Windows.Window
     private AppState S { get; }
 
     /// <summary>
+    /// Raised while code fills controls, so their change handlers neither save nor apply.
+    /// </summary>
+    private bool _initialising;
+    /// <summary>
+    /// Set when the user stops; an attempt or a countdown still awaiting checks it when it resumes.
+    /// </summary>
+    private bool _userStopped;
+    private IReadOnlyList<InterferenceFinding> _interference = [];
+    private readonly LevelCounts _counts = new();
+    private readonly System.Collections.ObjectModel.ObservableCollection<LogRow> _logRows = new();
+    private readonly System.Collections.ObjectModel.ObservableCollection<ConnRow> _connRows = new();
+    private readonly System.Collections.ObjectModel.ObservableCollection<RuleRow> _ruleRows = new();
+    /// <summary>
+    /// Filled off the UI thread; FlushLogUi empties them.
+    /// </summary>
+    private readonly System.Collections.Concurrent.ConcurrentQueue<LogEntry> _pendingLogs = new();
+    private readonly System.Collections.Concurrent.ConcurrentQueue<ConnectionEvent> _pendingConns = new();
+    private readonly HashSet<string> _seenPrograms = new(StringComparer.OrdinalIgnoreCase);
+    private List<UpdateAsset> _repairFiles = new();
+    /// <summary>
+    /// Subscription id to the reason its last update failed.
+    /// </summary>
+    private readonly Dictionary<string, string> _subErrors = new();
+    private string _logQuery = "";
+    /// <summary>
+    /// Debug means no level filter.
+    /// </summary>
+    private LogLevel _logFilter = LogLevel.Debug;
+    private int _stageReasonAnchorIndex = -1;
+    private int _hoveredPillar = -1;
+    /// <summary>
+    /// Starts outside the 0..1 range, so the first SetHeroDim always applies.
+    /// </summary>
+    private double _lastHeroDim = -1;
+    private string? _lastQuickActionPresetId;
+    // The timers exist before InitializeComponent, whose events can already reach them.
+    private readonly DispatcherTimer _uptimeTimer = new() { Interval = TimeSpan.FromSeconds(1) };
+    private readonly DispatcherTimer _statsTimer = new() { Interval = TimeSpan.FromSeconds(1) };
+    /// <summary>
+    /// Repeats the server and Windows checks every 30 s, as the stage texts promise.
+    /// </summary>
+    private readonly DispatcherTimer _probeTimer = new() { Interval = TimeSpan.FromSeconds(30) };
+    private readonly DispatcherTimer _interferenceTimer = new() { Interval = TimeSpan.FromSeconds(10) };
+    private readonly DispatcherTimer _whitelistTimer = new() { Interval = TimeSpan.FromSeconds(30) };
+    private readonly DispatcherTimer _noticeTimer = new() { Interval = TimeSpan.FromSeconds(8) };
+
+    public MainWindow()
+    {
+        S = App.State;
+        _initialising = true;
+        InitializeComponent();
+
+        ListLogs.ItemsSource = _logRows;
+        ListConnections.ItemsSource = _connRows;
+        ListRules.ItemsSource = _ruleRows;
+        CmbLogLevel.ItemsSource = new[]
+        {
+            new LevelOption(LogLevel.Debug, "Все записи"),
+            new LevelOption(LogLevel.Info, "Без отладки"),
+            new LevelOption(LogLevel.Warning, "Предупреждения и ошибки"),
+            new LevelOption(LogLevel.Error, "Только ошибки"),
+        };
+        CmbLogLevel.SelectedIndex = 0;
+        CmbQuickAction.ItemsSource = new[]
+        {
+            new FallbackChoice("proxy", "Через VPN"),
+            new FallbackChoice("direct", "Напрямую"),
+            new FallbackChoice("block", "Блокировать"),
+        };
+
+        // Log lines and connections arrive off the UI thread and wait in the queues; this timer
+        // draws them.
+        var logTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(500) };
+        logTimer.Tick += (_, _) => FlushLogUi();
+        logTimer.Start();
+        _statsTimer.Tick += OnStatsTick;
+        _uptimeTimer.Tick += (_, _) => UpdateUptime();
+
+        S.Core.StateChanged += OnCoreStateChanged;
+        S.Core.Crashed += OnCoreCrashed;
+        S.Log.Entry += OnLogEntry;
+        S.Log.Connection += OnConnectionEvent;
+        _stagesChangedHandler = () => Dispatcher.BeginInvoke(new Action(UpdateStageUi));
+        S.Stages.Changed += _stagesChangedHandler;
+        _themeChangedHandler = UpdateThemeIcon;
+        Theme.Changed += _themeChangedHandler;
+        // Windows raises this off the UI thread; only a wake-up from sleep matters.
+        _powerModeHandler = (_, e) =>
+        {
+            if (e.Mode == Microsoft.Win32.PowerModes.Resume)
+                Dispatcher.BeginInvoke(new Func<Task>(OnPowerResumeAsync));
+        };
+        Microsoft.Win32.SystemEvents.PowerModeChanged += _powerModeHandler;
+
+        SizeChanged += (_, _) => { UpdateHeroStageMetrics(); PositionStageReason(); };
+        StateChanged += (_, _) => { UpdateStatsPolling(); UpdateInterferenceUi(); };
+        IsVisibleChanged += (_, _) => { UpdateStatsPolling(); UpdateInterferenceUi(); };
+
+        // A trace left on in the settings goes on again before the banner shows its file.
+        S.Log.SetTrace(S.Settings.DebugTrace);
+        LoadSettingsIntoUi();
+        SetupTray();
+        InitInterference();
+        InitWhitelist();
+        RefreshServers();
+        RefreshRoutingEditor();
+        RefreshApps();
+        RefreshProcessFilter();
+        ReloadLogView();
+        _initialising = false;
+
+        Tab_Checked(this, new RoutedEventArgs());
+        UpdateConnectionUi();
+    }
+
+    /// <summary>
+    /// Запуск сразу в трей: окно не показывается, пока его не позовут из значка.
+    /// </summary>
+    public void StartHidden()
+    {
+        // Without a tray icon a hidden window could not be reached again, so it is shown instead.
+        if (_tray is null)
+        {
+            Show();
+            return;
+        }
+        ShowInTaskbar = false;
+    }
+
+    /// <summary>
+    /// Работа, которая ждёт первой отрисовки окна: чистка старых журналов, диагностика,
+    /// автоподключение и тихая проверка обновлений.
+    /// </summary>
+    public void QueueStartupTasks()
+    {
+        Dispatcher.BeginInvoke(DispatcherPriority.ApplicationIdle, new Func<Task>(async () =>
+        {
+            S.Log.Cleanup(S.Settings.LogRetentionDays);
+            RunDiagnosticsIntoUi();
+            // A relaunch asked to reconnect, or the setting asks to connect on start. Either way
+            // nobody is at the screen to answer a question, hence auto.
+            if (App.ConnectRequested || S.Settings.ConnectOnStart)
+                await ConnectAsync(auto: true);
+            try { await CheckUpdatesQuietlyAsync(); }
+            catch (Exception ex) { S.Log.App(LogLevel.Info, "Проверка обновлений: " + ex.Message); }
+        }));
+    }
+
+    protected override void OnClosed(EventArgs e)
+    {
+        S.Core.StateChanged -= OnCoreStateChanged;
+        S.Core.Crashed -= OnCoreCrashed;
+        S.Log.Entry -= OnLogEntry;
+        S.Log.Connection -= OnConnectionEvent;
+        S.Stages.Changed -= _stagesChangedHandler;
+        Theme.Changed -= _themeChangedHandler;
+        Microsoft.Win32.SystemEvents.PowerModeChanged -= _powerModeHandler;
+        base.OnClosed(e);
+    }
+
+    /// <summary>
+    /// Вкладки бокового меню: видна страница отмеченной вкладки, остальные спрятаны.
+    /// </summary>
+    private void Tab_Checked(object sender, RoutedEventArgs e)
+    {
+        var pages = new (RadioButton? Tab, FrameworkElement? Page)[]
+        {
+            (TabConnect, PageConnect), (TabServers, PageServers), (TabRouting, PageRouting),
+            (TabApps, PageApps), (TabLogs, PageLogs), (TabSettings, PageSettings),
+        };
+        // Checked also comes while InitializeComponent is still building the window; the
+        // constructor calls this again once every page exists.
+        if (pages.Any(p => p.Tab is null || p.Page is null)) return;
+        foreach (var (tab, page) in pages)
+            page!.Visibility = tab!.IsChecked == true ? Visibility.Visible : Visibility.Collapsed;
+
+        // The journal drops what arrives while its page is hidden, so it is read again on entry.
+        if (TabLogs.IsChecked == true) ReloadLogView();
+        UpdateStatsPolling();
+        UpdateInterferenceUi();
+    }
+
+    private void TitleBar_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
+    {
+        DragMove();
+    }
+
+    /// <summary>
+    /// Число и слово в нужной форме: «1 программа», «3 программы», «5 программ».
+    /// </summary>
+    private static string Plural(int n, string one, string few, string many)
+    {
+        var mod100 = n % 100;
+        var mod10 = n % 10;
+        if (mod10 == 1 && mod100 != 11) return n + " " + one;
+        if (mod10 is >= 2 and <= 4 && mod100 is not (>= 12 and <= 14)) return n + " " + few;
+        return n + " " + many;
+    }
+
+    /// <summary>
     /// This flag is true only while RefreshApps sets the mode radios from settings.
     /// </summary>
     private bool _appsInitialising;
@@ -75,12 +274,7 @@ public partial class MainWindow : System.Windows.Window
     private bool _zapretPromptPending;
     private bool _interferenceCardWanted;
     private InterferenceHint _interferenceHint = InterferenceHint.None;
-    private int _logMatched;
-    private int _connMatched;
-    private int _connTotal;
-    private string _programFilter = "";
     private bool _fallbackInitialising;
-    private bool _routingViewInitialising;
     private System.Windows.Threading.DispatcherTimer? _routingNoticeTimer;
     private bool _softwareRenderAtStart;
     private bool _geoUpdateBusy;
@@ -103,7 +297,6 @@ public partial class MainWindow : System.Windows.Window
     private Forms.ToolStripMenuItem? _trayRoutes;
     private Forms.ToolStripMenuItem? _trayElevate;
     private Forms.ToolStripSeparator? _trayAdminSeparator;
-    private RoutingProfile? _editingRouting;
     private TrafficSample? _lastSample;
     private DateTime _lastSampleAt;
     private bool _reallyExit;
