@@ -273,7 +273,7 @@ public partial class MainWindow : System.Windows.Window
     private bool _interferenceAsked;
     private bool _zapretPromptPending;
     private bool _interferenceCardWanted;
-    private InterferenceHint _interferenceHint = InterferenceHint.None;
+    private InterferenceHint? _interferenceHint = InterferenceHint.None;
     private bool _fallbackInitialising;
     private System.Windows.Threading.DispatcherTimer? _routingNoticeTimer;
     private bool _softwareRenderAtStart;
