@@ -309,7 +309,8 @@ namespace LiteVpn.Views
 
             fallback.OutboundTag = choice.Tag;
             // The fallback's remarks are regenerated from the title so they follow the chosen
-            // route.
+            // route. The old remark is dropped first: FallbackTitle would hand it back unchanged.
+            fallback.Remarks = "";
             fallback.Remarks = FallbackTitle(_editingRouting, fallback);
             S.SaveRoutings();
             RefreshRules();
