@@ -444,6 +444,9 @@ public partial class MainWindow : Window
     private async Task<bool> ReconnectAsync()
     {
         await DisconnectAsync(restoreInterference: false);
+        // A new session watches the core lines for interference afresh.
+        _interferenceHint = InterferenceHint.None;
+        S.Log.ResetInterference();
         await ConnectAsync(true);
         // Returns false if the new connection did not reach Running.
         return S.Core.State == CoreState.Running;
