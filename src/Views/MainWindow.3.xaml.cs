@@ -72,6 +72,8 @@ public partial class MainWindow
         // during this attempt.
         _userStopped = false;
         _zapretPromptPending = false;
+        // While the joiner is still joining, the window reads this attempt's mode, not the last session's.
+        S.Core.RunningMode = mode;
         var stages = S.Stages;
         stages.Reset();
         SetBusy(true);
