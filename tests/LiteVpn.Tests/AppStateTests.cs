@@ -6,18 +6,8 @@ using Xunit;
 
 namespace LiteVpn.Tests;
 
-public sealed class AppStateTests : IDisposable
+public sealed class AppStateTests : TempDataDirTest
 {
-    readonly string _dir = Directory.CreateTempSubdirectory("luch-state-").FullName;
-
-    public AppStateTests() => Paths.DataDirOverride = _dir;
-
-    public void Dispose()
-    {
-        Paths.DataDirOverride = null;
-        Directory.Delete(_dir, recursive: true);
-    }
-
     [Fact]
     public void BrokenSettingsStartWithDefaultsAndAreQuarantined()
     {

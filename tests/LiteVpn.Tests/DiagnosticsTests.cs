@@ -5,18 +5,8 @@ using Xunit;
 
 namespace LiteVpn.Tests;
 
-public sealed class DiagnosticsTests : IDisposable
+public sealed class DiagnosticsTests : TempDataDirTest
 {
-    readonly string _dir = Directory.CreateTempSubdirectory("luch-diag-").FullName;
-
-    public DiagnosticsTests() => Paths.DataDirOverride = _dir;
-
-    public void Dispose()
-    {
-        Paths.DataDirOverride = null;
-        Directory.Delete(_dir, recursive: true);
-    }
-
     [Fact]
     public void MissingCoreAndGeoFilesAreReported()
     {

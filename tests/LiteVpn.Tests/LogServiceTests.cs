@@ -5,18 +5,8 @@ using Xunit;
 
 namespace LiteVpn.Tests;
 
-public sealed class LogServiceTests : IDisposable
+public sealed class LogServiceTests : TempDataDirTest
 {
-    readonly string _dir = Directory.CreateTempSubdirectory("luch-log-").FullName;
-
-    public LogServiceTests() => Paths.DataDirOverride = _dir;
-
-    public void Dispose()
-    {
-        Paths.DataDirOverride = null;
-        Directory.Delete(_dir, recursive: true);
-    }
-
     [Fact]
     public void AppAndTranslatedCoreLinesReachEntriesAndTheDaysFile()
     {

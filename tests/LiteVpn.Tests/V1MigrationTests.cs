@@ -5,18 +5,8 @@ using Xunit;
 
 namespace LiteVpn.Tests;
 
-public sealed class V1MigrationTests : IDisposable
+public sealed class V1MigrationTests : TempDataDirTest
 {
-    readonly string _dir = Directory.CreateTempSubdirectory("luch-v1-").FullName;
-
-    public V1MigrationTests() => Paths.DataDirOverride = _dir;
-
-    public void Dispose()
-    {
-        Paths.DataDirOverride = null;
-        Directory.Delete(_dir, recursive: true);
-    }
-
     [Fact]
     public void AnalyzeOfAnOldStyleSetPlansTheRuFixAndTheMergedLists()
     {
