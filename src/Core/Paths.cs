@@ -27,9 +27,7 @@ public static class Paths
 
     /// <summary>Второй набор данных в другом месте (портативный против профиля); null — нет.</summary>
     public static string? StrandedDataDir =>
-        DataDirOverride is not null ? null
-        : IsPortable ? (File.Exists(Path.Combine(ProfileDir, "settings.json")) ? ProfileDir : null)
-        : null;
+        IsPortable && File.Exists(Path.Combine(ProfileDir, "settings.json")) ? ProfileDir : null;
 
     static string? _dataDir;
 
