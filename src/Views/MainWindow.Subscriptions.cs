@@ -352,12 +352,7 @@ public partial class MainWindow : Window
     /// <summary>
     /// Any platform other than Vk and Dion is shown as WB Stream.
     /// </summary>
-    private static string PlatformName(WhitelistPlatform p) => p switch
-    {
-        WhitelistPlatform.Vk => "VK Звонки",
-        WhitelistPlatform.Dion => "Dion",
-        _ => "WB Stream"
-    };
+    private static string PlatformName(WhitelistPlatform p) => JoinerLink.DisplayName(p);
 
     private void RenderCallPlatform()
     {
