@@ -24,10 +24,12 @@ public static class Autostart
             {
                 DeleteRunValue(EntryName);
                 if (TaskExists()) Schtasks("/Delete", "/TN", EntryName, "/F");
+                _task = default;
                 return !IsEnabled();
             }
             var exe = Environment.ProcessPath;
             if (string.IsNullOrEmpty(exe)) return false;
+            _task = default;
             // Из-под администратора — задача с наивысшими правами, а запись Run убираем: иначе два запуска.
             if (Elevation.IsAdministrator
                 && Schtasks("/Create", "/TN", EntryName, "/TR", $"\"{exe}\"", "/SC", "ONLOGON", "/RL", "HIGHEST", "/F"))
@@ -97,7 +99,19 @@ public static class Autostart
         key?.DeleteValue(name, throwOnMissingValue: false);
     }
 
-    static bool TaskExists() => Schtasks("/Query", "/TN", EntryName);
+    /// <summary>
+    /// Последний ответ schtasks: одна отрисовка настроек спрашивает о задаче до четырёх раз подряд,
+    /// и каждый раз это запуск процесса в потоке окна. Set забывает ответ.
+    /// </summary>
+    static (DateTime At, bool Exists) _task;
+
+    static bool TaskExists()
+    {
+        if (DateTime.UtcNow - _task.At < TimeSpan.FromSeconds(2)) return _task.Exists;
+        var exists = Schtasks("/Query", "/TN", EntryName);
+        _task = (DateTime.UtcNow, exists);
+        return exists;
+    }
 
     /// <summary>schtasks.exe с аргументами; true — код выхода 0.</summary>
     static bool Schtasks(params string[] args)
