@@ -9,15 +9,13 @@ using Xunit;
 namespace LiteVpn.Tests;
 
 /// <summary>The core controller against the stand-in core, copied to where the program looks for its core.</summary>
-public sealed class CoreControllerTests : IDisposable
+public sealed class CoreControllerTests : TempDataDirTest
 {
-    readonly string _dir = Directory.CreateTempSubdirectory("luch-core-").FullName;
     readonly AppState _s;
     readonly ProfileItem _server = new() { Protocol = ProfileProtocol.Vless, Remarks = "Тест", Address = "127.0.0.1", Port = 443, Id2 = Guid.NewGuid().ToString() };
 
     public CoreControllerTests()
     {
-        Paths.DataDirOverride = _dir;
         Directory.CreateDirectory(Paths.CoreDir);
         File.Copy(Path.Combine(AppContext.BaseDirectory, "stubs", "xray.exe"), Paths.XrayExe, overwrite: true);
         _s = new AppState();
@@ -28,14 +26,13 @@ public sealed class CoreControllerTests : IDisposable
         _s.Settings.LocalPort = 20000 + Random.Shared.Next(20000);
     }
 
-    public void Dispose()
+    public override void Dispose()
     {
         _s.Core.StopAsync().GetAwaiter().GetResult();
         Environment.SetEnvironmentVariable("XRAY_STUB_EXIT", null);
         Environment.SetEnvironmentVariable("XRAY_STUB_TUN_TAKEN", null);
         File.Delete(Paths.XrayExe);
-        Paths.DataDirOverride = null;
-        Directory.Delete(_dir, recursive: true);
+        base.Dispose();
     }
 
     Task<bool> ConnectAsync() =>

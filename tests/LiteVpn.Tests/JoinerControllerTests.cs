@@ -7,28 +7,25 @@ using Xunit;
 namespace LiteVpn.Tests;
 
 /// <summary>Режим «Списки» через stubs/desktop-joiner.exe, положенный туда, где программа его ищет.</summary>
-public sealed class JoinerControllerTests : IDisposable
+public sealed class JoinerControllerTests : TempDataDirTest
 {
-    private readonly string _data = Directory.CreateTempSubdirectory("luch-joiner-").FullName;
     private readonly string _exe = Path.Combine(Paths.CoreDir, "desktop-joiner.exe");
     private readonly AppState _state;
 
     public JoinerControllerTests()
     {
-        Paths.DataDirOverride = _data;
         Directory.CreateDirectory(Paths.CoreDir);
         File.Copy(Path.Combine(AppContext.BaseDirectory, "stubs", "desktop-joiner.exe"), _exe, overwrite: true);
         _state = new AppState();
     }
 
-    public void Dispose()
+    public override void Dispose()
     {
         _state.Core.StopAsync().Wait();
         _state.Joiner.StopAsync().Wait();
         File.Delete(_exe);
         File.Delete(Paths.XrayExe);
-        Paths.DataDirOverride = null;
-        Directory.Delete(_data, recursive: true);
+        base.Dispose();
     }
 
     [Fact]
