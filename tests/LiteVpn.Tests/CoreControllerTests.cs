@@ -1,3 +1,4 @@
+using System.Net;
 using System.Net.Sockets;
 using System.Text.Json.Nodes;
 using LiteVpn.Core;
@@ -62,13 +63,16 @@ public sealed class CoreControllerTests : TempDataDirTest
     }
 
     [Fact]
-    public async Task ServerCheckAnswersThroughTheProbeInbound()
+    public async Task ServerCheckFailsWhenTheProbeTargetCannotBeReached()
     {
         Assert.True(await ConnectAsync());
 
-        var probe = await TunnelProbe.CheckAsync(_s.Core.ProbePort);
+        // The probe target can't be reached from these machines, so the core closes the probe
+        // connection without an answer (within its 10 s dial, inside the check's own timeout).
+        var probe = await TunnelProbe.CheckAsync(_s.Core.ProbePort, timeoutMs: 15000);
 
-        Assert.True(probe.Ok, probe.Detail);
+        Assert.False(probe.Ok);
+        Assert.Equal("соединение закрыто без ответа", probe.Detail);
     }
 
     [Fact]
@@ -101,11 +105,36 @@ public sealed class CoreControllerTests : TempDataDirTest
     [Fact]
     public async Task LiveTrafficReadsTheCoreCounters()
     {
+        const int up = 300_000, down = 700_000;
         Assert.True(await ConnectAsync());
+        // A local server takes the upload and answers with the download.
+        var server = new TcpListener(IPAddress.Loopback, 0);
+        server.Start();
+        var serverPort = ((IPEndPoint)server.LocalEndpoint).Port;
+        var serve = Task.Run(async () =>
+        {
+            using var peer = await server.AcceptTcpClientAsync();
+            await peer.GetStream().ReadExactlyAsync(new byte[up]);
+            await peer.GetStream().WriteAsync(new byte[down]);
+        });
+
+        // SOCKS5 through the core's mixed port: no authentication, CONNECT 127.0.0.1:serverPort.
+        using var client = new TcpClient();
+        await client.ConnectAsync(IPAddress.Loopback, _s.Core.LocalPort);
+        var stream = client.GetStream();
+        await stream.WriteAsync(new byte[] { 5, 1, 0 });
+        await stream.ReadExactlyAsync(new byte[2]);
+        await stream.WriteAsync(new byte[] { 5, 1, 0, 1, 127, 0, 0, 1, (byte)(serverPort >> 8), (byte)serverPort });
+        await stream.ReadExactlyAsync(new byte[10]);
+        await stream.WriteAsync(new byte[up]);
+        await stream.ReadExactlyAsync(new byte[down]);
+        await serve.WaitAsync(TimeSpan.FromSeconds(10));
+        server.Stop();
 
         var sample = await CoreStats.QueryAsync(_s.Core.ApiPort);
 
-        Assert.Equal(new TrafficSample(20000, 150000), sample);
+        Assert.NotNull(sample);
+        Assert.True(sample.UplinkBytes >= up && sample.DownlinkBytes >= down, sample.ToString());
     }
 
     [Fact]
