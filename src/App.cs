@@ -162,9 +162,11 @@ public partial class App : Application
 
     protected override void OnExit(ExitEventArgs e)
     {
-        // Each step has its own try, so a failure cannot skip the rest. The connection is stopped
-        // before the proxy is disabled, and settings are saved before the final flush.
+        // Each step has its own try, so a failure cannot skip the rest. The connection (core and
+        // call joiner) is stopped before the proxy is disabled, and settings are saved before the
+        // final flush.
         try { State?.Core.StopAsync().GetAwaiter().GetResult(); } catch { }
+        try { State?.Joiner.StopAsync().GetAwaiter().GetResult(); } catch { }
         try { if (Net.SystemProxy.IsActive) Net.SystemProxy.Disable(); } catch { }
         try { State?.SaveAll(); } catch { }
         try { State?.Log.Flush(); } catch { }

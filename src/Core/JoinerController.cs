@@ -20,6 +20,7 @@ public sealed partial class JoinerController(ILog log)
     private Process? _proc;
     private TaskCompletionSource<bool>? _ready;
     private bool _tunnelDead;
+    private bool _captchaOpen;
     private string? _lastError;
 
     /// <summary>Порт локального SOCKS5; 0 — не готов.</summary>
@@ -68,6 +69,7 @@ public sealed partial class JoinerController(ILog log)
         lock (_gate)
         {
             _tunnelDead = false;
+            _captchaOpen = false;
             _lastError = null;
             try { proc.Start(); }
             catch (Exception ex)
@@ -102,7 +104,7 @@ public sealed partial class JoinerController(ILog log)
         try
         {
             if (!proc.HasExited) proc.Kill(entireProcessTree: true);
-            await proc.WaitForExitAsync();
+            await proc.WaitForExitAsync().ConfigureAwait(false);
         }
         catch { /* уже завершился */ }
         proc.Dispose();
@@ -140,8 +142,16 @@ public sealed partial class JoinerController(ILog log)
         }
         if (msg is { } shown) log.App(shown.Level, shown.Text);
         if (port > 0) ready?.TrySetResult(true);
-        if (JoinerMessages.CaptchaUrl(line) is { } url) CaptchaRequired?.Invoke(url);
-        if (line.Contains(JoinerMessages.CaptchaSolvedMarker, StringComparison.OrdinalIgnoreCase)) CaptchaFinished?.Invoke();
+        if (JoinerMessages.CaptchaUrl(line) is { } url)
+        {
+            _captchaOpen = true;
+            CaptchaRequired?.Invoke(url);
+        }
+        if (line.Contains(JoinerMessages.CaptchaSolvedMarker, StringComparison.OrdinalIgnoreCase))
+        {
+            _captchaOpen = false;
+            CaptchaFinished?.Invoke();
+        }
     }
 
     private void OnExit(Process proc)
@@ -149,7 +159,7 @@ public sealed partial class JoinerController(ILog log)
         int code;
         try { proc.WaitForExit(); code = proc.ExitCode; }
         catch { code = -1; }
-        bool starting;
+        bool starting, captchaOpen;
         lock (_gate)
         {
             // Остановлен нами — не смерть.
@@ -160,9 +170,13 @@ public sealed partial class JoinerController(ILog log)
             // До готовности это провал входа, его ждёт StartAsync, а не смерть.
             starting = _ready?.TrySetResult(false) == true;
             _ready = null;
+            captchaOpen = _captchaOpen;
+            _captchaOpen = false;
         }
         proc.Dispose();
         log.App(LogLevel.Warning, $"Компонент звонка завершился (код {code}).");
+        // Капча так и не пройдена: окно проверки и карточка закрываются, как после прохождения.
+        if (captchaOpen) CaptchaFinished?.Invoke();
         if (!starting)
             Died?.Invoke(LastFailure, LastFailure == JoinerFailure.TunnelLost
                 ? "Связь со звонком потеряна." : _lastError ?? $"Компонент звонка завершился (код {code}).");

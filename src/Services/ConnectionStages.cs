@@ -418,22 +418,22 @@ public sealed class ConnectionStages
 /// <summary>Этапы подключения в порядке столбов луча.</summary>
 public enum ConnectStage
 {
-    Core,
-    Channel,
-    Server,
-    Windows,
+	Core,
+	Channel,
+	Server,
+	Windows,
 }
 
 public enum StageStatus
 {
-    Pending,
-    Running,
-    Ok,
-    Failed,
-    Need,
-    Later,
-    Think,
-    Unknown,
-    Retry,
-    Skip,
+	Pending,
+	Running,
+	Ok,
+	Failed,
+	Need,
+	Later,
+	Think,
+	Unknown,
+	Retry,
+	Skip,
 }

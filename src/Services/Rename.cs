@@ -122,7 +122,9 @@ public static class Rename
     public static bool Handoff(IEnumerable<string> args, out RenameOutcome outcome)
     {
         outcome = RenameOutcome.Nothing;
-        if (!IsNeeded)
+        // The start that the mover launched (--renamed) never hands off again, so a move that
+        // could not finish settles instead of relaunching forever.
+        if (!IsNeeded || args.Contains("--renamed"))
             return false;
         if (ExePath is not { Length: > 0 } exe || ExeDir is not { Length: > 0 })
             return false;

@@ -210,7 +210,8 @@ public static partial class RoutingSimpleView
 
         // The target is the first plain rule for this tag, with no process, protocol, port or
         // network condition. It must either carry the standard title or already hold a list of the
-        // same kind (IP or domain).
+        // same kind (IP or domain), and hold none of the other kind: the core matches a rule only
+        // when both lists do.
         var target = profile.Rules.Take(stop).FirstOrDefault(r =>
             r.Enabled
             && Sanitize.OutboundTag(r.OutboundTag) == tag
@@ -219,6 +220,7 @@ public static partial class RoutingSimpleView
             && r.Protocol is not { Count: > 0 }
             && string.IsNullOrWhiteSpace(r.Port)
             && string.IsNullOrWhiteSpace(r.Network)
+            && (isIp ? r.Domain is not { Count: > 0 } : r.Ip is not { Count: > 0 })
             && (r.Remarks.Equals(ruleTitle, StringComparison.OrdinalIgnoreCase)
                 || (isIp ? r.Ip is { Count: > 0 } : r.Domain is { Count: > 0 })));
 

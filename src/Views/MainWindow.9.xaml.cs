@@ -295,11 +295,12 @@ namespace LiteVpn.Views
                     foreach (var prof in S.Routings)
                         foreach (var token in GeoTokens.TokensOf(prof))
                         {
-                            // The "@" suffix is dropped: "geosite:example@attr" keeps "example".
+                            // The "@" suffix is dropped: "geosite:example@attr" keeps "example";
+                            // so is a leading "!", as in GeoGuard: "geoip:!myip" keeps "myip".
                             if (token.StartsWith("geosite:", StringComparison.OrdinalIgnoreCase))
-                                siteCats.Add(token["geosite:".Length..].Split('@')[0].Trim());
+                                siteCats.Add(token["geosite:".Length..].Split('@')[0].Trim().TrimStart('!'));
                             else if (token.StartsWith("geoip:", StringComparison.OrdinalIgnoreCase))
-                                ipCats.Add(token["geoip:".Length..].Split('@')[0].Trim());
+                                ipCats.Add(token["geoip:".Length..].Split('@')[0].Trim().TrimStart('!'));
                         }
 
                     GeoDat.Trim(siteRaw, siteTrim, siteCats);

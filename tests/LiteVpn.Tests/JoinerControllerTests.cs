@@ -67,6 +67,17 @@ public sealed class JoinerControllerTests : TempDataDirTest
     }
 
     [Fact]
+    public async Task Captcha_JoinerEndingUnsolved_FinishesTheCaptcha()
+    {
+        var finished = new TaskCompletionSource();
+        _state.Joiner.CaptchaFinished += () => finished.TrySetResult();
+
+        var link = JoinerLink.Parse("https://vk.com/call/join/captcha-expired", WhitelistPlatform.Vk)!;
+        Assert.False(await _state.Joiner.StartAsync(link, _state.Settings));
+        await finished.Task.WaitAsync(TimeSpan.FromSeconds(10));
+    }
+
+    [Fact]
     public async Task TunnelLost_RaisesDied_MissingFile_NotInstalled()
     {
         var died = new TaskCompletionSource<JoinerFailure>();

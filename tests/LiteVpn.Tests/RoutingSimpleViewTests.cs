@@ -19,6 +19,12 @@ public sealed class RoutingSimpleViewTests
         Assert.Equal("proxy", profile.Rules[at].OutboundTag);
         Assert.True(at < profile.Rules.FindLastIndex(r => r.IsCatchAll));
 
+        // An IP goes into a rule without sites: the core matches a rule only when both lists do.
+        Assert.True(RoutingSimpleView.QuickAdd(profile, "91.108.4.0/22", "proxy").Added);
+        var ipRule = profile.Rules.Single(r => r.Ip?.Contains("91.108.4.0/22") == true);
+        Assert.Equal(("proxy", null), (ipRule.OutboundTag, ipRule.Domain));
+        Assert.Null(profile.Rules.Single(r => r.Domain?.Contains("domain:example.com") == true).Ip);
+
         var again = RoutingSimpleView.QuickAdd(profile, "example.com", "proxy");
         Assert.False(again.Added);
         Assert.Contains("уже есть", again.Message);
