@@ -252,11 +252,11 @@ public static class OutboundFactory
             addresses.Add(a);
 
         // allowedIPs is fixed to every IPv4 and IPv6 destination, so all traffic is routed to this
-        // one peer.
+        // one peer. An IPv6 address is bracketed, so its port can still be told apart.
         var peer = new JsonObject
         {
             ["publicKey"] = p.WgPublicKey,
-            ["endpoint"] = $"{p.Address}:{p.Port}",
+            ["endpoint"] = p.Address.Contains(':') ? $"[{p.Address}]:{p.Port}" : $"{p.Address}:{p.Port}",
             ["allowedIPs"] = new JsonArray { "0.0.0.0/0", "::/0" },
         };
         var settings = new JsonObject

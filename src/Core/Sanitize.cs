@@ -9,11 +9,12 @@ public static class Sanitize
     /// <summary>Записи DNS-списка, которые ядро понимает без приведения.</summary>
     private static readonly string[] DomainPrefixes = ["geosite:", "domain:", "full:", "regexp:", "keyword:", "ext:"];
 
-    /// <summary>«youtube.com» → «domain:youtube.com», «*.google.com» → «domain:google.com», «https://t.me/x» → «domain:t.me». Значение приводится к строчным (ядро сравнивает буква-в-букву); уже приведённое с префиксом оставляется.</summary>
+    /// <summary>«youtube.com» → «domain:youtube.com», «*.google.com» → «domain:google.com», «https://t.me/x» → «domain:t.me». Значение приводится к строчным (ядро сравнивает буква-в-букву), кроме регулярного выражения; уже приведённое с префиксом оставляется.</summary>
     public static string Domain(string? raw)
     {
         // Lowercasing first lets every prefix check below be ordinal.
-        var v = (raw ?? "").Trim().ToLowerInvariant();
+        var trimmed = (raw ?? "").Trim();
+        var v = trimmed.ToLowerInvariant();
         if (v.Length == 0) return "";
         // Задвоенный префикс («domain:domain:youtube.com») снимается до одного.
         bool stripped;
@@ -29,6 +30,9 @@ public static class Sanitize
                     stripped = true;
                 }
         } while (stripped);
+        // A regular expression keeps its letter case ("\D" is not "\d"); lowercasing kept the length,
+        // so its body is the same tail of the trimmed input.
+        if (v.StartsWith("regexp:", StringComparison.Ordinal)) return "regexp:" + trimmed[^(v.Length - 7)..];
         // An entry with a known prefix is returned without the URL and wildcard cleanup below, so
         // "domain:*.x" keeps its asterisk.
         if (DomainPrefixes.Any(p => v.StartsWith(p, StringComparison.Ordinal))) return v;

@@ -80,6 +80,10 @@ public static class SubscriptionFetcher
         {
             return new SubscriptionResult("", null, "сертификат сервера не прошёл проверку", true);
         }
+        catch (OperationCanceledException) when (ct.IsCancellationRequested)
+        {
+            throw; // отмена вызывающим — не таймаут, пробрасываем
+        }
         catch (TaskCanceledException)
         {
             return new SubscriptionResult("", null, "истекло время ожидания ответа");

@@ -183,7 +183,9 @@ public static class InstalledApps
         foreach (var root in roots.Where(Directory.Exists))
         {
             IEnumerable<string> links;
-            try { links = Directory.EnumerateFiles(root, "*.lnk", SearchOption.AllDirectories); }
+            // A subfolder this user may not read is skipped; the search is lazy, so it would
+            // otherwise throw inside the loop below.
+            try { links = Directory.EnumerateFiles(root, "*.lnk", new EnumerationOptions { RecurseSubdirectories = true, IgnoreInaccessible = true, AttributesToSkip = 0 }); }
             catch { continue; }
             foreach (var lnk in links)
             {

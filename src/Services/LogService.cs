@@ -157,7 +157,13 @@ public sealed partial class LogService : ILog
                     _traceLastFlush = DateTime.UtcNow;
                 }
             }
-            catch { _trace = null; TraceEnabled = false; }
+            catch
+            {
+                // Disposing closes the file even when its last flush fails again.
+                try { _trace?.Dispose(); } catch { }
+                _trace = null;
+                TraceEnabled = false;
+            }
         }
     }
 

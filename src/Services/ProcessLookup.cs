@@ -46,14 +46,11 @@ public static class ProcessLookup
             lock (Gate)
             {
                 var map = udp ? Udp : Tcp;
-                if (!map.TryGetValue(localPort, out var pid))
-                {
-                    // A miss refreshes the tables at most once per 700 ms. Misses in between
-                    // return null, even for a port that has just opened.
-                    if (DateTime.UtcNow - _tablesAt < TableTtl) return null;
-                    Refresh();
-                    if (!map.TryGetValue(localPort, out pid)) return null;
-                }
+                // The tables are read again once they are 700 ms old, on a hit as on a miss, so a
+                // port reused by another process is not credited to the old one. Misses in between
+                // return null, even for a port that has just opened.
+                if (DateTime.UtcNow - _tablesAt >= TableTtl) Refresh();
+                if (!map.TryGetValue(localPort, out var pid)) return null;
                 return pid;
             }
         }
@@ -99,7 +96,12 @@ public static class ProcessLookup
         var buffer = Marshal.AllocHGlobal(size);
         try
         {
-            if (Native.GetExtendedTcpTable(buffer, ref size, false, AF_INET, TCP_TABLE_OWNER_PID_ALL, 0) != 0)
+            uint rc;
+            // A connection opened since the size query makes the table larger: the call gives the
+            // new size with ERROR_INSUFFICIENT_BUFFER, and the buffer grows to it.
+            while ((rc = Native.GetExtendedTcpTable(buffer, ref size, false, AF_INET, TCP_TABLE_OWNER_PID_ALL, 0)) == 122)
+                buffer = Marshal.ReAllocHGlobal(buffer, size);
+            if (rc != 0)
                 yield break;
             int count = Marshal.ReadInt32(buffer), rowSize = Marshal.SizeOf<Native.MIB_TCPROW_OWNER_PID>();
             for (int i = 0; i < count; i++)
@@ -120,7 +122,10 @@ public static class ProcessLookup
         var buffer = Marshal.AllocHGlobal(size);
         try
         {
-            if (Native.GetExtendedUdpTable(buffer, ref size, false, AF_INET, 1, 0) != 0) yield break;
+            uint rc;
+            while ((rc = Native.GetExtendedUdpTable(buffer, ref size, false, AF_INET, 1, 0)) == 122)
+                buffer = Marshal.ReAllocHGlobal(buffer, size);
+            if (rc != 0) yield break;
             int count = Marshal.ReadInt32(buffer), rowSize = Marshal.SizeOf<Native.MIB_UDPROW_OWNER_PID>();
             for (int i = 0; i < count; i++)
             {

@@ -16,6 +16,7 @@ public static class ProcessScanner
     {
         "program files", "program files (x86)", "programdata", "games", "game", "users",
         "appdata", "local", "roaming", "common files", "windowsapps", "steamlibrary",
+        "desktop", "downloads",
     };
 
     /// <summary>Известные лаунчеры и античиты — пояснение, зачем их пускать вместе с игрой.</summary>
@@ -148,9 +149,10 @@ public static class ProcessScanner
             var current = new DirectoryInfo(dir);
             // Example: "C:\Program Files\Vendor\App\bin" climbs to Vendor and stops, because the
             // parent "Program Files" is a container. The parent.Parent check stops below the drive
-            // root, so "D:\Tools\x.exe" gives "D:\Tools".
+            // root, so "D:\Tools\x.exe" gives "D:\Tools". A folder that is itself a container, such as
+            // Downloads for "Downloads\x.exe", is not climbed out of into the user's home folder.
             while (current.Parent is { } parent && !Containers.Contains(parent.Name)
-                   && parent.Parent is not null)
+                   && !Containers.Contains(current.Name) && parent.Parent is not null)
                 current = parent;
             return current.FullName;
         }

@@ -263,7 +263,7 @@ public static partial class RoutingSimpleView
         if (arr is null) return false;
         // Every stored copy equal to the chip token, ignoring case and surrounding spaces, is
         // removed.
-        var removed = arr.RemoveAll(x => string.Equals(x.Trim(), chip.RawToken, StringComparison.OrdinalIgnoreCase)) > 0;
+        var removed = arr.RemoveAll(x => string.Equals(x?.Trim(), chip.RawToken, StringComparison.OrdinalIgnoreCase)) > 0;
         if (!removed) return false;
         if (arr.Count == 0)
         {

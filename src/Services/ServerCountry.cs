@@ -328,6 +328,9 @@ public static partial class ServerCountry
             string iso = new([(char)('A' + cp - 0x1F1E6), (char)('A' + cp2 - 0x1F1E6)]);
             if (Names.ContainsKey(iso))
                 return iso;
+            // An unknown flag is passed whole, so its second indicator is not paired with the
+            // next flag's first.
+            i += 3;
         }
 
         return null;

@@ -92,7 +92,7 @@ public static class V1Migration
             {
                 // Built-in profiles are never offered. The first other profile that has something
                 // to migrate wins.
-                if (other.Id == profile.Id || other.IsBuiltIn) continue;
+                if (other.Id == profile.Id || other.IsBuiltIn || other.Rules == null) continue;
                 var alt = AnalyzeProfile(other, state.Settings);
                 if (alt.HasAnything) return alt;
             }

@@ -390,7 +390,9 @@ public partial class RuleEditorWindow : Window
 
     internal static void Remove(ObservableCollection<ValueRow> list, string token)
     {
-        var row = list.FirstOrDefault(r => string.Equals(r.Token, token, StringComparison.OrdinalIgnoreCase));
+        // A regexp row is found by its exact case, as AddRow tells such rows apart.
+        var comparison = token.StartsWith("regexp:", StringComparison.OrdinalIgnoreCase) ? StringComparison.Ordinal : StringComparison.OrdinalIgnoreCase;
+        var row = list.FirstOrDefault(r => string.Equals(r.Token, token, comparison));
         if (row is not null)
             list.Remove(row);
     }

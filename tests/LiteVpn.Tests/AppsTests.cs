@@ -68,6 +68,16 @@ public class AppsTests
     }
 
     [Fact]
+    public void RelatedProcessesShareTheInstallFolder_NotTheWholeHomeFolder()
+    {
+        static RunningApp App(string path) => new(Path.GetFileName(path), path, Path.GetFileName(path), 1);
+        var all = new[] { App("/Users/bob/Downloads/Tool/helper.exe"), App("/Users/bob/Desktop/Other/other.exe"), App("/Users/bob/Downloads/x.exe") };
+
+        Assert.Equal(["helper.exe"], ProcessScanner.FindRelated(App("/Users/bob/Downloads/Tool/tool.exe"), all).Select(a => a.FileName));
+        Assert.DoesNotContain(ProcessScanner.FindRelated(App("/Users/bob/Desktop/y.exe"), all), a => a.FileName == "x.exe");
+    }
+
+    [Fact]
     public void ShortcutTargetIsReadFromItsLinkInfo()
     {
         Assert.Equal(@"C:\Program Files\Telegram Desktop\Telegram.exe", ShellLink.Parse(Shortcut(@"C:\Program Files\Telegram Desktop\Telegram.exe", unicode: false)));

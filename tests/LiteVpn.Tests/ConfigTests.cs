@@ -32,6 +32,10 @@ public class ConfigTests
         var rules = Arr(r.Config["routing"]!["rules"]);
         Assert.Equal("direct", (string)rules.First(x => x!["protocol"] is not null)!["outboundTag"]!);
         Assert.Equal(("0-65535", "proxy"), ((string)rules[^1]!["port"]!, (string)rules[^1]!["outboundTag"]!));
+
+        var wg = new ProfileItem { Protocol = ProfileProtocol.Wireguard, Address = "2001:db8::1", Port = 51820 };
+        var peer = Arr(XrayConfigBuilder.Build(wg, DefaultRouting.ExceptRu(), s).Config["outbounds"])[0]!["settings"]!["peers"]![0]!;
+        Assert.Equal("[2001:db8::1]:51820", (string)peer["endpoint"]!);
     }
 
     [Fact]
