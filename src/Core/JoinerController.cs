@@ -1,5 +1,4 @@
 using System.Diagnostics;
-using System.Text;
 using System.Text.RegularExpressions;
 using LiteVpn.Models;
 
@@ -46,22 +45,8 @@ public sealed partial class JoinerController(ILog log)
             return false;
         }
 
-        var psi = new ProcessStartInfo(Exe)
-        {
-            WorkingDirectory = Paths.CoreDir,
-            UseShellExecute = false,
-            CreateNoWindow = true,
-            RedirectStandardOutput = true,
-            RedirectStandardError = true,
-            StandardOutputEncoding = Encoding.UTF8,
-            StandardErrorEncoding = Encoding.UTF8,
-        };
-        psi.ArgumentList.Add("--platform");
-        psi.ArgumentList.Add(link.Platform.ToString().ToLowerInvariant());
-        psi.ArgumentList.Add("--link");
-        psi.ArgumentList.Add(link.Value);
-        psi.ArgumentList.Add("--name");
-        psi.ArgumentList.Add(settings.WhitelistName);
+        var psi = XrayController.CoreProcess(
+            ["--platform", link.Platform.ToString().ToLowerInvariant(), "--link", link.Value, "--name", settings.WhitelistName], Exe);
         if (settings.WhitelistVideoMode) psi.ArgumentList.Add("--video");
 
         var proc = new Process { StartInfo = psi };
