@@ -30,20 +30,20 @@ public static class AppGate
             case AppGateMode.AllExcept:
                 {
                     // Сам «Луч» в список исключений не попадает.
-                    var names2 = names.Where(n => !n.Equals(self, StringComparison.OrdinalIgnoreCase)).ToList();
+                    var excepted = names.Where(n => !n.Equals(self, StringComparison.OrdinalIgnoreCase)).ToList();
                     // If the list is empty or held only this program, no gate rule is emitted and
                     // user rules apply to every application.
-                    if (names2.Count > 0)
-                        list.Add(new Entry(new RoutingRuleItem { Remarks = ExceptRemarks, OutboundTag = "direct", Process = names2 }, "gate"));
+                    if (excepted.Count > 0)
+                        list.Add(new Entry(new RoutingRuleItem { Remarks = ExceptRemarks, OutboundTag = "direct", Process = excepted }, "gate"));
                     foreach (var r in rules)
                         list.Add(new Entry(r, "u-" + indexOf(r)));
                     break;
                 }
             case AppGateMode.OnlySelected:
                 {
-                    var names2 = names.ToList();
+                    var selected = names.ToList();
                     // «Луч» добавляется в список всегда.
-                    if (self.Length > 0 && !names2.Any(n => n.Equals(self, StringComparison.OrdinalIgnoreCase))) names2.Add(self);
+                    if (self.Length > 0 && !selected.Any(n => n.Equals(self, StringComparison.OrdinalIgnoreCase))) selected.Add(self);
                     foreach (var r in rules)
                     {
                         var tag = "u-" + indexOf(r);
@@ -56,11 +56,11 @@ public static class AppGate
                         // casings: rule ["Chrome.exe"] with gate ["chrome.exe"] gives
                         // ["Chrome.exe", "chrome.exe"]. With no overlap, only the direct tail
                         // remains.
-                        var r2 = r.Process is { Count: > 0 } ? Intersect(Names(r.Process), names2) : names2;
-                        if (r2.Count > 0)
+                        var processes = r.Process is { Count: > 0 } ? Intersect(Names(r.Process), selected) : selected;
+                        if (processes.Count > 0)
                         {
                             var n = r.Clone();
-                            n.Process = r2;
+                            n.Process = processes;
                             list.Add(new Entry(n, tag));
                         }
                         // This tests the rule's original list, not the narrowed one, so a rule
@@ -80,7 +80,7 @@ public static class AppGate
                     }
                     // These three must stay last: gate-rest matches any TCP or UDP traffic and
                     // would shadow every rule after it.
-                    list.Add(new Entry(new RoutingRuleItem { Remarks = SelectedRemarks, OutboundTag = "proxy", Process = names2 }, "gate-selected"));
+                    list.Add(new Entry(new RoutingRuleItem { Remarks = SelectedRemarks, OutboundTag = "proxy", Process = selected }, "gate-selected"));
                     list.Add(new Entry(new RoutingRuleItem { Remarks = SelectedRemarks, OutboundTag = "proxy", InboundTag = ["dns-internal"] }, "gate-selectedn"));
                     list.Add(new Entry(new RoutingRuleItem { Remarks = RestRemarks, OutboundTag = "direct", Network = "tcp,udp" }, "gate-rest"));
                     break;

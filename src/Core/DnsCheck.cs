@@ -183,22 +183,22 @@ public static class DnsCheck
                 seen.Add($"{nic.Name}: {string.Join(", ", servers)}");
 
                 // Свой адрес в списке — отдельная проблема: ответы корректные, но запросы идут мимо туннеля.
-                var self = FindSelfIpDnsProblem(
+                var selfIpProblem = FindSelfIpDnsProblem(
                     nic.Name,
                     props.UnicastAddresses.Select(u => u.Address),
                     props.DnsAddresses);
                 // The own-address finding shares the censoring list, so it fails the item the same
                 // way.
-                if (self != null)
+                if (selfIpProblem != null)
                 {
-                    censoring.Add(self);
+                    censoring.Add(selfIpProblem);
                 }
 
                 foreach (var s in servers)
                 {
-                    if (CensoringResolvers.TryGetValue(s, out var names))
+                    if (CensoringResolvers.TryGetValue(s, out var resolver))
                     {
-                        censoring.Add($"{s} — {names}, адаптер «{nic.Name}»");
+                        censoring.Add($"{s} — {resolver}, адаптер «{nic.Name}»");
                     }
                 }
             }
