@@ -325,19 +325,19 @@ public static class OutboundFactory
                 }
                 break;
             case "ws":
-                var ws = new JsonObject { ["path"] = Nz(p.Path, "/") };
+                var ws = new JsonObject { ["path"] = FirstNonBlank(p.Path, "/") };
                 // Host goes in the WS request header, never as a host/auth:port override.
                 if (!string.IsNullOrWhiteSpace(p.RequestHost)) ws["host"] = p.RequestHost.Trim();
                 stream["wsSettings"] = ws;
                 break;
             case "httpupgrade":
-                var upgrade = new JsonObject { ["path"] = Nz(p.Path, "/") };
+                var upgrade = new JsonObject { ["path"] = FirstNonBlank(p.Path, "/") };
                 // Unlike raw, the host here is a single trimmed string and is not split on commas.
                 if (!string.IsNullOrWhiteSpace(p.RequestHost)) upgrade["host"] = p.RequestHost.Trim();
                 stream["httpupgradeSettings"] = upgrade;
                 break;
             case "xhttp":
-                var xhttp = new JsonObject { ["path"] = Nz(p.Path, "/") };
+                var xhttp = new JsonObject { ["path"] = FirstNonBlank(p.Path, "/") };
                 if (!string.IsNullOrWhiteSpace(p.RequestHost)) xhttp["host"] = p.RequestHost.Trim();
                 if (!string.IsNullOrWhiteSpace(p.Mode)) xhttp["mode"] = p.Mode.Trim();
                 stream["xhttpSettings"] = xhttp;
@@ -373,7 +373,7 @@ public static class OutboundFactory
         // RequestHost "cdn.example.org", that host is used.
         var tls = new JsonObject
         {
-            ["serverName"] = Nz(p.Sni, p.RequestHost, p.Address),
+            ["serverName"] = FirstNonBlank(p.Sni, p.RequestHost, p.Address),
         };
 
         // allowInsecure is never written to tlsSettings; it only produces this warning.
@@ -400,7 +400,7 @@ public static class OutboundFactory
         var fingerprint = RealityFingerprint(p.Fingerprint, warnings);
         var reality = new JsonObject
         {
-            ["serverName"] = Nz(p.Sni, p.Address),
+            ["serverName"] = FirstNonBlank(p.Sni, p.Address),
             ["fingerprint"] = fingerprint,
             ["publicKey"] = p.PublicKey, // obtained from the server, not modifiable locally
             ["shortId"] = p.ShortId ?? "",
@@ -445,9 +445,9 @@ public static class OutboundFactory
 
     /// <summary>
     /// Returns the first candidate that is non-null and not whitespace, trimmed, or "" if there is
-    /// none. For example, Nz(" ", null, " a ") returns "a".
+    /// none. For example, FirstNonBlank(" ", null, " a ") returns "a".
     /// </summary>
-    private static string Nz(params string[] candidates)
+    private static string FirstNonBlank(params string[] candidates)
     {
         foreach (var c in candidates)
             if (!string.IsNullOrWhiteSpace(c)) return c.Trim();

@@ -12,7 +12,7 @@ public sealed class PinnedServers
     private readonly Dictionary<string, string> _map = new(StringComparer.Ordinal);
 
     /// <summary>The core tag a target leaves on — <c>proxy</c> for the active profile or anything not pinned.</summary>
-    public string Resolve(string ruleTag) => _map.TryGetValue(ruleTag, out var t) ? t : "proxy";
+    public string Resolve(string target) => _map.TryGetValue(target, out var t) ? t : "proxy";
 
     /// <summary>The other saved servers that rules target, each needing its own outbound.</summary>
     public List<Entry> Extra { get; } = [];

@@ -234,7 +234,7 @@ public static class XrayConfigBuilder
     /// Проходит включённые прямые правила без процессов и собирает доменные токены для direct-DNS;
     /// catch-all, geoip:ru или geosite:category-ru включают широкий RU-набор.
     /// </summary>
-    private static (bool BroadRu, List<string> ExplicitRu) AnalyzeDirectDnsScope(RoutingProfile routing)
+    private static (bool BroadRu, List<string> ExplicitDirect) AnalyzeDirectDnsScope(RoutingProfile routing)
     {
         var broadRu = false;
         var explicitDirect = new List<string>();
@@ -488,7 +488,7 @@ public static class XrayConfigBuilder
     {
         // Sorted order keeps the generated config identical across builds with the same input.
         var found = new SortedSet<string>(StringComparer.Ordinal);
-        void Try(string? host)
+        void AddUnresolvedHost(string? host)
         {
             if (string.IsNullOrEmpty(host))
                 return;
@@ -501,13 +501,13 @@ public static class XrayConfigBuilder
                 found.Add(h);
         }
 
-        Try(TryExtractDnsHost(remote));
-        Try(TryExtractDnsHost(direct));
-        Try(profile?.Address);
+        AddUnresolvedHost(TryExtractDnsHost(remote));
+        AddUnresolvedHost(TryExtractDnsHost(direct));
+        AddUnresolvedHost(profile?.Address);
         if (pinned is not null)
         {
             foreach (var extra in pinned.Extra)
-                Try(extra.Profile.Address);
+                AddUnresolvedHost(extra.Profile.Address);
         }
 
         return found.ToList();
@@ -596,7 +596,7 @@ public static class XrayConfigBuilder
         return remoteIps;
     }
 
-    private static JsonArray BuildInbounds(AppSettings s, (string Address, string Dns, string Gateway) tunSubnet, int apiPort, int probePort)
+    private static JsonArray BuildInbounds(AppSettings s, (string Gateway, string Server, string Cidr) tunSubnet, int apiPort, int probePort)
     {
         var inbounds = new JsonArray();
 
@@ -605,7 +605,7 @@ public static class XrayConfigBuilder
             ["tag"] = MixedInboundTag,
             ["listen"] = s.AllowLan ? "0.0.0.0" : "127.0.0.1",
             ["port"] = s.LocalPort,
-            ["protocol"] = MixedInboundTag,
+            ["protocol"] = "mixed",
             ["settings"] = new JsonObject
             {
                 ["auth"] = "noauth",
@@ -625,20 +625,20 @@ public static class XrayConfigBuilder
             var tun = new JsonObject
             {
                 ["tag"] = TunInboundTag,
-                ["protocol"] = TunInboundTag,
+                ["protocol"] = "tun",
                 ["settings"] = new JsonObject
                 {
                     ["name"] = s.TunName,
                     ["desc"] = "Luch",
                     ["MTU"] = s.TunMtu,
-                    ["gateway"] = new JsonArray(tunSubnet.Gateway),
+                    ["gateway"] = new JsonArray(tunSubnet.Cidr),
                     ["autoSystemRoutingTable"] = autoRouting,
                     ["autoOutboundsInterface"] = "auto",
-                    ["dns"] = new JsonArray(tunSubnet.Dns)
+                    ["dns"] = new JsonArray(tunSubnet.Server)
                 }
             };
             if (s.BlockDnsLeak)
-                ((tun["settings"] as JsonObject)!)["autoSystemWfpBlockLeak"] = new JsonArray("dns");
+                tun["settings"]!["autoSystemWfpBlockLeak"] = new JsonArray("dns");
             if (s.EnableSniffing)
                 tun["sniffing"] = BuildSniffing(s);
             inbounds.Add(tun);
