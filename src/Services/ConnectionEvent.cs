@@ -42,7 +42,7 @@ public static partial class CoreMessages
     [System.Text.RegularExpressions.GeneratedRegex(@"^from \w+:(?<sip>\S+):(?<sport>\d+) accepted (?<net>\w+):(?<host>.+):(?<port>\d+) \[(?<in>[^\]\s]+) -> (?<tag>[^\]]+)\]")]
     private static partial Regex AcceptedRegex();
 
-    // Cтрока маршрутизации — даёт итоговый маршрут, даже если это «blocked».
+    // Строка маршрутизации — даёт итоговый маршрут, даже если это «blocked».
     [System.Text.RegularExpressions.GeneratedRegex(@"taking detour \[(?<tag>[^\]]+)\] for \[(?<net>\w+):(?<host>.+):(?<port>\d+)\]")]
     private static partial Regex DetourRegex();
 

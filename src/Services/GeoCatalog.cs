@@ -300,12 +300,12 @@ public static class InstalledApps
             return OnDiskPath(known);
 
         // Per-user App Paths are checked before the machine-wide ones.
-        foreach (var local in new[] { Microsoft.Win32.Registry.CurrentUser,
+        foreach (var hive in new[] { Microsoft.Win32.Registry.CurrentUser,
                                       Microsoft.Win32.Registry.LocalMachine })
         {
             try
             {
-                using var key = local.OpenSubKey(
+                using var key = hive.OpenSubKey(
                     @"SOFTWARE\Microsoft\Windows\CurrentVersion\App Paths\" + name);
                 // The path is read from the key's default value, with surrounding quotes removed.
                 var path = (key?.GetValue("") as string)?.Trim().Trim('"');
@@ -315,32 +315,32 @@ public static class InstalledApps
         }
 
         // Candidates are tried in list order, and the first existing file wins.
-        var roots = new List<string>();
+        var candidates = new List<string>();
         try
         {
             using var steam = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(@"Software\Valve\Steam");
             var root = (steam?.GetValue("SteamPath") as string)?.Replace('/', '\\').Trim();
             if (!string.IsNullOrEmpty(root))
             {
-                roots.Add(Path.Combine(root, name));
-                roots.Add(Path.Combine(root, "bin", "cef", "cef.win7x64", name));
+                candidates.Add(Path.Combine(root, name));
+                candidates.Add(Path.Combine(root, "bin", "cef", "cef.win7x64", name));
             }
         }
         catch { }
 
         var programFiles = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles);
         var programFilesX86 = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86);
-        roots.Add(Path.Combine(programFilesX86, "Steam", name));
-        roots.Add(Path.Combine(programFilesX86, "Steam", "bin", "cef", "cef.win7x64", name));
+        candidates.Add(Path.Combine(programFilesX86, "Steam", name));
+        candidates.Add(Path.Combine(programFilesX86, "Steam", "bin", "cef", "cef.win7x64", name));
 
-        roots.Add(Path.Combine(programFiles, "Riot Vanguard", name));
-        roots.Add(Path.Combine(@"C:\Riot Games\Riot Client", name));
-        roots.Add(Path.Combine(@"D:\Riot Games\Riot Client", name));
-        roots.Add(Path.Combine(@"C:\Riot Games\VALORANT\live\ShooterGame\Binaries\Win64", name));
-        roots.Add(Path.Combine(@"D:\Riot Games\VALORANT\live\ShooterGame\Binaries\Win64", name));
-        roots.Add(Path.Combine(programFiles, "Epic Games", "Launcher", "Portal", "Binaries", "Win64", name));
+        candidates.Add(Path.Combine(programFiles, "Riot Vanguard", name));
+        candidates.Add(Path.Combine(@"C:\Riot Games\Riot Client", name));
+        candidates.Add(Path.Combine(@"D:\Riot Games\Riot Client", name));
+        candidates.Add(Path.Combine(@"C:\Riot Games\VALORANT\live\ShooterGame\Binaries\Win64", name));
+        candidates.Add(Path.Combine(@"D:\Riot Games\VALORANT\live\ShooterGame\Binaries\Win64", name));
+        candidates.Add(Path.Combine(programFiles, "Epic Games", "Launcher", "Portal", "Binaries", "Win64", name));
 
-        foreach (var candidate in roots)
+        foreach (var candidate in candidates)
             try
             {
                 if (File.Exists(candidate)) return OnDiskPath(candidate);

@@ -75,8 +75,7 @@ public sealed partial class LogService : ILog
             return;
         }
 
-        var known = CoreMessages.Rewrite(message);
-        if (known is { } rewritten)
+        if (CoreMessages.Rewrite(message) is { } rewritten)
         {
             // A rewrite with null text means the line is dropped.
             if (rewritten.Text is null) return;

@@ -186,7 +186,7 @@ public static partial class RoutingSimpleView
         };
         // Bare domains get the "domain:" prefix. For example "ozon.ru" is stored as
         // "domain:ozon.ru". IPs and already prefixed tokens are kept as they are.
-        var token2 = isIp ? token : (token.StartsWith("domain:", StringComparison.OrdinalIgnoreCase)
+        var storedToken = isIp ? token : (token.StartsWith("domain:", StringComparison.OrdinalIgnoreCase)
                                   || token.StartsWith("full:", StringComparison.OrdinalIgnoreCase)
                                   || token.StartsWith("keyword:", StringComparison.OrdinalIgnoreCase)
                                   || token.StartsWith("geosite:", StringComparison.OrdinalIgnoreCase))
@@ -203,9 +203,9 @@ public static partial class RoutingSimpleView
             var arr = isIp ? r.Ip : r.Domain;
             if (arr is { Count: > 0 } && arr.Any(x =>
                 (isIp ? Sanitize.Ip(x) : Sanitize.Domain(x)).Equals(
-                    isIp ? Sanitize.Ip(token2) : Sanitize.Domain(token2),
+                    isIp ? Sanitize.Ip(storedToken) : Sanitize.Domain(storedToken),
                     StringComparison.OrdinalIgnoreCase)))
-                return new QuickAddResult(false, isIp, DisplayDomain(token2), $"«{DisplayDomain(token2)}» уже есть в этом списке.");
+                return new QuickAddResult(false, isIp, DisplayDomain(storedToken), $"«{DisplayDomain(storedToken)}» уже есть в этом списке.");
         }
 
         // The target is the first plain rule for this tag, with no process, protocol, port or
@@ -229,26 +229,25 @@ public static partial class RoutingSimpleView
             target = new RoutingRuleItem { Remarks = ruleTitle, Enabled = true, OutboundTag = tag };
             // A new rule goes after the leading local-network rules and before the catch-all, so
             // it takes effect ahead of the default action.
-            var insertAt = FindUserRuleInsertIndex(profile, stop);
-            profile.Rules.Insert(insertAt, target);
+            profile.Rules.Insert(FindUserRuleInsertIndex(profile, stop), target);
         }
 
         if (isIp)
-            (target.Ip ??= []).Add(token2);
+            (target.Ip ??= []).Add(storedToken);
         else
-            (target.Domain ??= []).Add(token2);
+            (target.Domain ??= []).Add(storedToken);
 
         var hint = "";
         // This is only a hint. The entry is still added even when geosite:category-ru already
         // covers it.
-        if (!isIp && tag == "direct" && V1Migration.IsCoveredByCategoryRu(token2)
+        if (!isIp && tag == "direct" && V1Migration.IsCoveredByCategoryRu(storedToken)
             && profile.Rules.Any(r => r.Enabled && Sanitize.OutboundTag(r.OutboundTag) == "direct"
                                       && r.Domain is { Count: > 0 } ds
                                       && ds.Any(d => Sanitize.Domain(d).Equals("geosite:category-ru", StringComparison.OrdinalIgnoreCase))))
             hint = " (подсказка: домены .ru уже идут напрямую через пакет «Российские сайты»)";
 
-        return new QuickAddResult(true, isIp, DisplayDomain(token2),
-            $"Добавлено «{DisplayDomain(token2)}» → {OutboundTags.Ru(tag)}{hint}");
+        return new QuickAddResult(true, isIp, DisplayDomain(storedToken),
+            $"Добавлено «{DisplayDomain(storedToken)}» → {OutboundTags.Ru(tag)}{hint}");
     }
 
     /// <summary>
@@ -307,11 +306,11 @@ public static partial class RoutingSimpleView
             || !string.IsNullOrWhiteSpace(r.Port) || !string.IsNullOrWhiteSpace(r.Network))
             return true;
 
-        var hasD = r.Domain is { Count: > 0 };
+        var hasDomain = r.Domain is { Count: > 0 };
         var hasIp = r.Ip is { Count: > 0 };
-        var allGeosite = !hasD || r.Domain!.All(d => Sanitize.Domain(d).StartsWith("geosite:", StringComparison.OrdinalIgnoreCase));
+        var allGeosite = !hasDomain || r.Domain!.All(d => Sanitize.Domain(d).StartsWith("geosite:", StringComparison.OrdinalIgnoreCase));
         var allGeoip = !hasIp || r.Ip!.All(ip => Sanitize.Ip(ip).StartsWith("geoip:", StringComparison.OrdinalIgnoreCase));
-        if ((hasD || hasIp) && allGeosite && allGeoip)
+        if ((hasDomain || hasIp) && allGeosite && allGeoip)
             return true;
 
         if (r.Domain is { Count: > 0 })
@@ -425,9 +424,9 @@ public static partial class RoutingSimpleView
         else if (s.Contains('/'))
         {
             var slash = s.IndexOf('/');
-            var path = s[..slash];
-            if (!System.Net.IPAddress.TryParse(path, out _))
-                s = path;
+            var host = s[..slash];
+            if (!System.Net.IPAddress.TryParse(host, out _))
+                s = host;
         }
 
         // A trailing port is removed. Prefixed tokens and full IP addresses (IPv6 contains colons)

@@ -39,7 +39,7 @@ public static class ShellLink
 
         var infoStart = offset;
         var infoSize = BitConverter.ToInt32(data, offset);
-        var headerSize = BitConverter.ToInt32(data, offset + 4);
+        var infoHeaderSize = BitConverter.ToInt32(data, offset + 4);
         var infoFlags = BitConverter.ToUInt32(data, offset + 8);
 
         if ((infoFlags & VolumeIdAndLocalBasePath) == 0) return null;
@@ -47,7 +47,7 @@ public static class ShellLink
 
         // The Unicode path offset field exists only when the LinkInfo header is at least 36 bytes.
         // That path is tried before the ANSI one.
-        if (headerSize >= 36)
+        if (infoHeaderSize >= 36)
         {
             var unicodeOffset = BitConverter.ToInt32(data, offset + 28);
             if (unicodeOffset > 0 && infoStart + unicodeOffset < data.Length)

@@ -1,7 +1,7 @@
 using System;
 using System.Windows;
 using Microsoft.Win32;
-using MenuitemTheme = LiteVpn.Models.AppTheme;
+using LiteVpn.Models;
 
 namespace LiteVpn.Services;
 
@@ -16,26 +16,26 @@ public static class Theme
     public static event Action? Changed;
 
     /// <summary>Применить тему: Negotiated = следовать Windows, остальное — принудительно.</summary>
-    public static void Apply(MenuitemTheme wanted)
+    public static void Apply(AppTheme wanted)
     {
         // _wanted is set before painting because the Windows watcher reads it to decide whether to
         // react.
         _wanted = wanted;
         Paint(Resolve(wanted));
         // «как в Windows» может смениться на ходу: подписываемся один раз — и только в этом режиме.
-        if (wanted == MenuitemTheme.Negotiated) StartWatching();
+        if (wanted == AppTheme.Negotiated) StartWatching();
     }
 
-    private static MenuitemTheme _wanted;
+    private static AppTheme _wanted;
     private static bool _watching;
     private const string PersonalizeKey = @"Software\Microsoft\Windows\CurrentVersion\Themes\Personalize";
     private const string PersonalizeValue = "AppsUseLightTheme";
 
     /// <summary>True, если нужна тёмная палитра.</summary>
-    private static bool Resolve(MenuitemTheme wanted) => wanted switch
+    private static bool Resolve(AppTheme wanted) => wanted switch
     {
-        MenuitemTheme.Light => false,
-        MenuitemTheme.Dark => true,
+        AppTheme.Light => false,
+        AppTheme.Dark => true,
         _ => WindowsIsDark()
     };
 
@@ -62,9 +62,9 @@ public static class Theme
         // Without an application nothing is painted, and IsDark keeps its old value.
         if (app == null) return;
 
-        string animPath   = typeof(Theme).Assembly.GetName().Name!;
-        string animFile   = dark ? "Dark" : "Light";
-        var source = new Uri($"pack://application:,,,/{animPath};component/Themes/Palette.{animFile}.xaml", UriKind.Absolute);
+        string assemblyName = typeof(Theme).Assembly.GetName().Name!;
+        string palette = dark ? "Dark" : "Light";
+        var source = new Uri($"pack://application:,,,/{assemblyName};component/Themes/Palette.{palette}.xaml", UriKind.Absolute);
         try
         {
             var merged = app.Resources.MergedDictionaries;
@@ -100,7 +100,7 @@ public static class Theme
         // ignores events through the _wanted check.
         SystemEvents.UserPreferenceChanged += (_, e) =>
         {
-            if (e.Category != UserPreferenceCategory.General || _wanted != MenuitemTheme.Negotiated) return;
+            if (e.Category != UserPreferenceCategory.General || _wanted != AppTheme.Negotiated) return;
             // событие приходит не в потоке интерфейса — перекрашиваем через диспетчер
             Application.Current?.Dispatcher.BeginInvoke(() =>
             {
@@ -113,10 +113,10 @@ public static class Theme
     }
 
     /// <summary>Подпись выбора в настройках.</summary>
-    public static string Describe(MenuitemTheme wanted) => wanted switch
+    public static string Describe(AppTheme wanted) => wanted switch
     {
-        MenuitemTheme.Light => "всегда светлая",
-        MenuitemTheme.Dark => "всегда тёмная",
+        AppTheme.Light => "всегда светлая",
+        AppTheme.Dark => "всегда тёмная",
         _ => WindowsIsDark() ? "как в Windows · сейчас тёмная" : "как в Windows · сейчас светлая"
     };
 }

@@ -145,15 +145,15 @@ public static class V1Migration
         // при прямом маршруте по умолчанию — в «Только выбранные»; иначе правила остаются как есть.
         var targetCands = new List<ProcessCandidate>();
         var targetMode = settings.AppsMode;
-        var override_ = false;
+        var moveProcessRules = false;
         // Process rules move only when all of them go one way. If every rule is direct, they go to
         // AllExcept. If every rule is proxy and the catch-all is direct, they go to OnlySelected.
         // Either move also needs the current mode to be Off or the matching mode. A mix of direct
         // and proxy rules keeps all of them as custom.
         if (directCands.Count > 0 && proxyCands.Count == 0 && (settings.AppsMode == AppGateMode.All || settings.AppsMode == AppGateMode.AllExcept))
-        { targetCands = directCands; targetMode = AppGateMode.AllExcept; override_ = true; }
+        { targetCands = directCands; targetMode = AppGateMode.AllExcept; moveProcessRules = true; }
         else if (proxyCands.Count > 0 && directCands.Count == 0 && defaultTag == "direct" && (settings.AppsMode == AppGateMode.All || settings.AppsMode == AppGateMode.OnlySelected))
-        { targetCands = proxyCands; targetMode = AppGateMode.OnlySelected; override_ = true; }
+        { targetCands = proxyCands; targetMode = AppGateMode.OnlySelected; moveProcessRules = true; }
         else
         {
             foreach (var c in directCands) keptComplex.Add(c.RuleRemarks);
@@ -161,7 +161,7 @@ public static class V1Migration
         }
         // Files already in Settings.Apps, or repeated across candidates, are skipped. If nothing
         // is new, CanMigrateApps stays false.
-        var appsToAdd = override_ ? BuildAppPicks(targetCands, settings.Apps) : [];
+        var appsToAdd = moveProcessRules ? BuildAppPicks(targetCands, settings.Apps) : [];
 
         var hasRuRule = rules.Any(r => r.Enabled && Sanitize.OutboundTag(r.OutboundTag) == "direct"
             && r.Ip != null && r.Ip.Count > 0 && r.Ip.Any(ip => Sanitize.Ip(ip).Equals("geoip:ru", System.StringComparison.OrdinalIgnoreCase)));
@@ -174,7 +174,7 @@ public static class V1Migration
                 return v.Equals("geosite:category-gov-ru", System.StringComparison.OrdinalIgnoreCase) ||
                        v.Equals("geosite:category-bank-ru", System.StringComparison.OrdinalIgnoreCase);
             }));
-        var hasRuIpRule = rules.Any(r => r.Enabled
+        var hasGeoIpRule = rules.Any(r => r.Enabled
             && r.Ip != null && r.Ip.Count > 0 && r.Ip.Any(ip => Sanitize.Ip(ip).StartsWith("geoip:", System.StringComparison.OrdinalIgnoreCase)));
         // Counts .ru-type entries over all enabled direct rules, duplicates included.
         var customRuDomains = rules.Where(r => r.Enabled && Sanitize.OutboundTag(r.OutboundTag) == "direct"
@@ -185,7 +185,7 @@ public static class V1Migration
         var needsRuFix = !profile.IsBuiltIn && defaultTag == "proxy" && (hasRuRule || customRuDomains >= 3);
         // With AsIs, geoip rules never match domain requests, so the fix switches the strategy to
         // IPIfNonMatch.
-        var hasIpFixableBypass = !profile.IsBuiltIn && hasRuIpRule && string.Equals(profile.DomainStrategy, "AsIs", System.StringComparison.OrdinalIgnoreCase);
+        var hasIpFixableBypass = !profile.IsBuiltIn && hasGeoIpRule && string.Equals(profile.DomainStrategy, "AsIs", System.StringComparison.OrdinalIgnoreCase);
 
         var needCategoryRu = needsRuFix && !hasRuDomain;
         var needGovBankRu = needsRuFix && !hasGovBankDomain;
@@ -216,7 +216,7 @@ public static class V1Migration
         {
             ProfileId = profile.Id,
             ProfileName = profile.Name,
-            CanMigrateApps = override_ && appsToAdd.Count > 0,
+            CanMigrateApps = moveProcessRules && appsToAdd.Count > 0,
             TargetAppsMode = targetMode,
             ProcessRulesToMove = targetCands,
             AppsToAdd = appsToAdd,
