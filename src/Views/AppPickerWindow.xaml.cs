@@ -420,8 +420,7 @@ public partial class AppPickerWindow : Window
                     return;
                 }
 
-                var icon = await AppIcons.GetAsync(App.FullPath).ConfigureAwait(false);
-                _icon = icon;
+                _icon = await AppIcons.GetAsync(App.FullPath).ConfigureAwait(false);
                 _iconLoaded = true;
                 RaiseIconChanged();
             }

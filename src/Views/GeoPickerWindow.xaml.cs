@@ -117,7 +117,7 @@ public partial class GeoPickerWindow : Window
         TxtNote.Text = chosen > 0
             ? $"Выбрано списков: {chosen}. Сайты и IP попадут в свои разделы (между ними действует «И»)."
             : "Списки с меткой IP добавятся в раздел IP-адресов, остальные — в раздел сайтов.";
-        BtnAdd.Content = chosen > 0 ? $"Применить · {chosen}" : "Применить";
+        BtnApply.Content = chosen > 0 ? $"Применить · {chosen}" : "Применить";
     }
 
     private void TxtSearch_TextChanged(object sender, System.Windows.Controls.TextChangedEventArgs e)
@@ -149,7 +149,7 @@ public partial class GeoPickerWindow : Window
     /// Раскладывает выбранное по возвращаемым спискам: сайты — в domain,
     /// IP — в IP. Код, который звал окно, решает, класть их в один раздел или в разные.
     /// </summary>
-    private void BtnAdd_Click(object sender, RoutedEventArgs e)
+    private void BtnApply_Click(object sender, RoutedEventArgs e)
     {
         // Rows hidden by search or category are still included, as are preselected rows left
         // checked. With nothing checked the result is still true, with both lists empty.

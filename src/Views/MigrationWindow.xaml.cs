@@ -76,11 +76,11 @@ public partial class MigrationWindow : Window
         ChkMergeDomains.IsChecked = plan.CanConsolidateDomains;
         if (plan.CanConsolidateDomains)
         {
-            var requestedSample = string.Join(", ", plan.FragmentedRuleNames.Take(5));
+            var fragmentedSample = string.Join(", ", plan.FragmentedRuleNames.Take(5));
             var steps = new List<string>();
             // Merging is only offered for two or more fragmented rules, and at most the first five
             // names are shown.
-            if (plan.FragmentedRuleNames.Count >= 2) steps.Add($"сольём {requestedSample} в один понятный список «Мои сайты напрямую»");
+            if (plan.FragmentedRuleNames.Count >= 2) steps.Add($"сольём {fragmentedSample} в один понятный список «Мои сайты напрямую»");
             if (plan.DuplicateDomainCount > 0) steps.Add($"уберём дубли ({plan.DuplicateDomainCount})");
             TxtMergeDesc.Text = steps.Count > 0
                 ? char.ToUpper(steps[0][0]) + steps[0][1..] + (steps.Count > 1 ? " и " + steps[1] : "") + "."

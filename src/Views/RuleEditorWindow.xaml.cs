@@ -186,11 +186,11 @@ public partial class RuleEditorWindow : Window
             || preserved.Count > 0;
         // At most one section starts expanded, in the order domains, IPs, advanced. A new empty
         // rule opens the domains section.
-        var hasDomains = _domains.Count > 0 || (isNew && _ips.Count == 0 && !hasAdvanced);
-        var hasIps = !hasDomains && _ips.Count > 0;
-        var expandAdvanced = !hasDomains && !hasIps && hasAdvanced;
-        SecDomainsToggle.IsChecked = hasDomains;
-        SecIpsToggle.IsChecked = hasIps;
+        var expandDomains = _domains.Count > 0 || (isNew && _ips.Count == 0 && !hasAdvanced);
+        var expandIps = !expandDomains && _ips.Count > 0;
+        var expandAdvanced = !expandDomains && !expandIps && hasAdvanced;
+        SecDomainsToggle.IsChecked = expandDomains;
+        SecIpsToggle.IsChecked = expandIps;
         SecAdvancedToggle.IsChecked = expandAdvanced;
 
         CardLegacyProcesses.Visibility = _hadLegacyProcesses ? Visibility.Visible : Visibility.Collapsed;
@@ -320,8 +320,7 @@ public partial class RuleEditorWindow : Window
 
             // A token that normalizes to nothing, such as "*.", is skipped without an error.
             if (value.Length == 0) continue;
-            var token = prefix + value;
-            AddRow(_domains, token, ValueRow.ForDomain);
+            AddRow(_domains, prefix + value, ValueRow.ForDomain);
         }
 
         TxtDomainInput.Clear();
@@ -403,8 +402,7 @@ public partial class RuleEditorWindow : Window
         if (trimmed.Length == 0) return;
         // Case changes what a regular expression matches, so regexp tokens count as duplicates
         // only on an exact match. Every other token is deduplicated ignoring case.
-        var regexp = trimmed.StartsWith("regexp:", StringComparison.OrdinalIgnoreCase);
-        var comparison = regexp ? StringComparison.Ordinal : StringComparison.OrdinalIgnoreCase;
+        var comparison = trimmed.StartsWith("regexp:", StringComparison.OrdinalIgnoreCase) ? StringComparison.Ordinal : StringComparison.OrdinalIgnoreCase;
         if (list.Any(r => string.Equals(r.Token, trimmed, comparison))) return;
         list.Add(factory(trimmed));
     }

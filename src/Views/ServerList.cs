@@ -114,8 +114,7 @@ public static class ServerList
 
         foreach (var sub in subscriptions)
         {
-            var warn = warningOf?.Invoke(sub) ?? "";
-            rows.Add(new SubscriptionRow(sub.Id, sourceOf(sub.Id), describe(sub), warn));
+            rows.Add(new SubscriptionRow(sub.Id, sourceOf(sub.Id), describe(sub), warningOf?.Invoke(sub) ?? ""));
             // Избранные уже показаны в своём разделе — не задвоим
             foreach (var p in profiles.Where(p => p.SubId == sub.Id && (keepFavoritesInGroups || !p.Favorite)))
                 rows.Add(make(p, ""));

@@ -43,8 +43,8 @@ namespace LiteVpn.Views
                 // Empty remarks return early, so the country table is only asked about a non-empty
                 // name.
                 if (Profile.Remarks.Length == 0) return Profile.DisplayAddress;
-                string flag = ServerCountry.DisplayName(Profile.Remarks);
-                return flag.Length > 0 ? flag : Profile.Remarks;
+                string displayName = ServerCountry.DisplayName(Profile.Remarks);
+                return displayName.Length > 0 ? displayName : Profile.Remarks;
             }
         }
         /// <summary>The original name when the displayed one differs from it; otherwise null.</summary>

@@ -598,8 +598,8 @@ public sealed class BeamStage : FrameworkElement
         var scene = ComputeScene();
         // Points below scene Y 360 never hit. This still takes in the labels, whose baseline is at
         // 352.
-        var topY = scene.OffsetY + 360 * scene.Scale;
-        if (p.Y > topY) return -1;
+        var bottomY = scene.OffsetY + 360 * scene.Scale;
+        if (p.Y > bottomY) return -1;
 
         // The 40-unit half-width is wider than any prism but below half the 110-unit spacing, so
         // at most one pillar can match.
@@ -704,7 +704,7 @@ public sealed class BeamStage : FrameworkElement
         var xRightEdge = (ActualWidth - offsetX) / scale;
         var fullSpanW = ActualWidth / scale;
         var beamActive = !_off && progress > 0;
-        var dpi = VisualTreeHelper.GetDpi(this).PixelsPerDip;
+        var pixelsPerDip = VisualTreeHelper.GetDpi(this).PixelsPerDip;
         var fontFamily = TryFindResource("F.Ui") as FontFamily ?? FallbackFont;
         // A fully passed beam runs to the control's right edge, which can lie beyond ViewW.
         var beamHeadX = progress >= ViewW ? xRightEdge : progress;
@@ -717,7 +717,6 @@ public sealed class BeamStage : FrameworkElement
             _cachedTall = scene.TallFactor;
         }
 
-        var meshes = _meshes;
 
         // Floor, then every pillar's reflection, then the bodies. Bodies drawn later cover the
         // reflections of their neighbours.
@@ -725,9 +724,9 @@ public sealed class BeamStage : FrameworkElement
             progress, passed, pulse, beamActive);
 
         for (var i = 0; i < 4; i++)
-            DrawPillarFloorPresence(dc, i, meshes[i], _status[i], passed, progress, pulse);
+            DrawPillarFloorPresence(dc, i, _meshes[i], _status[i], passed, progress, pulse);
 
-        var leftBeamScreen = xLeftEdge;
+        var segmentStartX = xLeftEdge;
         // A null or whitespace override falls back to the stage's own title.
         var thirdLabel = string.IsNullOrWhiteSpace(ThirdPillarLabel)
             ? _labels[2] : ThirdPillarLabel;
@@ -736,7 +735,7 @@ public sealed class BeamStage : FrameworkElement
         {
             var x = PillarX[i];
             var status = _status[i];
-            var mesh = meshes[i];
+            var mesh = _meshes[i];
             var faceLeftWorld = x + mesh.FaceLeftX;
             var ridgeWorld = x + mesh.RidgeX;
             // The exit point sits 1.1 units inside the far side edge. DrawMonolith uses the same
@@ -752,15 +751,15 @@ public sealed class BeamStage : FrameworkElement
             DrawMonolith(dc, scene, i, mesh, status, isThrough, struckFromLeft, pulse);
 
             // Air beam to the left ingress of this plane (and from previous exit).
-            if (beamActive && beamHeadX > leftBeamScreen && leftBeamScreen < faceLeftWorld + 1)
+            if (beamActive && beamHeadX > segmentStartX && segmentStartX < faceLeftWorld + 1)
             {
                 // A crossed face gets 0.8 units of overlap so the beam meets the entry flash. A
                 // head face gets up to 1.2, and any other pillar stops at its face or at the head.
                 var segEnd = isThrough ? faceLeftWorld + 0.8
                     : isHead ? Math.Min(beamHeadX, faceLeftWorld + 1.2)
                     : Math.Min(beamHeadX, faceLeftWorld);
-                if (segEnd > leftBeamScreen)
-                    DrawAirBeamSegment(dc, scene, leftBeamScreen, segEnd, xLeftEdge, xRightEdge, pulse);
+                if (segEnd > segmentStartX)
+                    DrawAirBeamSegment(dc, scene, segmentStartX, segEnd, xLeftEdge, xRightEdge, pulse);
             }
 
             if (isThrough)
@@ -771,22 +770,22 @@ public sealed class BeamStage : FrameworkElement
                 DrawRightExitAperture(dc, scene, sideRightWorld,
                     scene.BeamYAt(sideRightWorld), pulse);
                 // The next air segment starts at this pillar's exit aperture.
-                leftBeamScreen = sideRightWorld;
+                segmentStartX = sideRightWorld;
             }
             else if (beamActive && beamHeadX <= x + mesh.SideRightX)
             {
                 // The head stopped in front of or inside this pillar, so no segment is drawn past
                 // it.
-                leftBeamScreen = beamHeadX;
+                segmentStartX = beamHeadX;
             }
 
             var labelText = i == 2 ? thirdLabel : _labels[i];
-            DrawPillarLabel(dc, x, labelText, status, fontFamily, dpi);
+            DrawPillarLabel(dc, x, labelText, status, fontFamily, pixelsPerDip);
         }
 
         // Final-pillar exit light when all stages passed off the right face.
-        if (beamActive && passed >= 4 && beamHeadX > leftBeamScreen)
-            DrawAirBeamSegment(dc, scene, leftBeamScreen, beamHeadX, xLeftEdge, xRightEdge, pulse);
+        if (beamActive && passed >= 4 && beamHeadX > segmentStartX)
+            DrawAirBeamSegment(dc, scene, segmentStartX, beamHeadX, xLeftEdge, xRightEdge, pulse);
 
         // Beam head on the first unfinished stage (waiting, failed or calm).
         if (beamActive && passed < 4)
@@ -796,7 +795,7 @@ public sealed class BeamStage : FrameworkElement
             {
                 // The head rests 0.8 units inside the face. During a glide it follows progress
                 // until it reaches that point.
-                var hx = PillarX[passed] + meshes[passed].FaceLeftX + 0.8;
+                var hx = PillarX[passed] + _meshes[passed].FaceLeftX + 0.8;
                 var headClampX = progress >= hx ? hx : progress;
                 DrawBeamImpactHead(dc, scene, headClampX,
                     scene.BeamYAt(headClampX), headKind, pulse);
@@ -837,19 +836,19 @@ public sealed class BeamStage : FrameworkElement
         var headX = progress >= ViewW ? xRightEdge : progress;
         // The glow covers at least 42 units even when the head is near the left edge.
         var atmosphereW = Math.Max(42, headX - xLeftEdge);
-        var trailB = xLeftEdge + atmosphereW * 0.52;
+        var trailCenterX = xLeftEdge + atmosphereW * 0.52;
         // Clamped so the glow's Y comes from the visible beam line, not from extrapolating past
         // it.
-        var trailY0 = scene.BeamYAt(Math.Clamp(trailB, 0, ViewW));
+        var trailY0 = scene.BeamYAt(Math.Clamp(trailCenterX, 0, ViewW));
 
-        dc.PushTransform(new RotateTransform(scene.BeamAngleDeg, trailB, trailY0));
+        dc.PushTransform(new RotateTransform(scene.BeamAngleDeg, trailCenterX, trailY0));
         var trailBrush = MakeRadialStops(
             (WithAlpha(RubyDeep, 0.27 * floorPulse), 0.0),
             (WithAlpha(RubyDeep, 0.14 * floorPulse), 0.44),
             (WithAlpha(RubyDeep, 0.05 * floorPulse), 0.74),
             (Color.FromArgb(0, RubyDeep.R, RubyDeep.G, RubyDeep.B), 1.0));
         dc.DrawEllipse(trailBrush, null,
-            new Point(trailB, trailY0), atmosphereW * 0.64, 68 + 14 * scene.TallFactor);
+            new Point(trailCenterX, trailY0), atmosphereW * 0.64, 68 + 14 * scene.TallFactor);
         dc.Pop();
 
         // Head bloom (tight, alongside the lit section of the beam).
@@ -887,9 +886,9 @@ public sealed class BeamStage : FrameworkElement
         // Mirror reflection of the lower part of the body (floor-only).
         if (status != StageStatus.Later)
         {
-            var backR = isAlert ? ReflectAlertFrontBrush : isLit ? ReflectLitFrontBrush : ReflectIdleFrontBrush;
+            var reflectFrontBrush = isAlert ? ReflectAlertFrontBrush : isLit ? ReflectLitFrontBrush : ReflectIdleFrontBrush;
             dc.DrawGeometry(ReflectSideBrush, null, mesh.ReflectSide);
-            dc.DrawGeometry(backR, null, mesh.ReflectFront);
+            dc.DrawGeometry(reflectFrontBrush, null, mesh.ReflectFront);
         }
 
         // Base occlusion contact.
@@ -1083,11 +1082,10 @@ public sealed class BeamStage : FrameworkElement
             else if (!_off && status == StageStatus.Ok)
             {
                 // Passed planes — neutral optics, not neon.
-                var tOnly = 0.18 * depthScale;
-                var t = MakeRadialStops(
-                    (WithAlpha(BeamColor, tOnly), 0.0),
+                var okGlow = MakeRadialStops(
+                    (WithAlpha(BeamColor, 0.18 * depthScale), 0.0),
                     (Color.FromArgb(0, 22, 18, 24), 1.0));
-                dc.DrawEllipse(t, null, new Point(mesh.FaceLeftX + 6, ingressBeamY), 22, 40);
+                dc.DrawEllipse(okGlow, null, new Point(mesh.FaceLeftX + 6, ingressBeamY), 22, 40);
             }
             else if (!_off && status is StageStatus.Running or StageStatus.Retry)
             {
@@ -1305,15 +1303,12 @@ public sealed class BeamStage : FrameworkElement
     private static void DrawLeftEntryBreakthrough(DrawingContext dc, in SceneProfile scene,
         double ex, double ey, double pulse)
     {
-        var slit = EntrySlitBrush;
-        var streak = EntryStreakBrush;
-
         // The slit is left upright and breathes between 25 and 28 units tall; only the streak
         // follows the beam angle.
-        dc.DrawEllipse(slit, null, new Point(ex, ey), 3.8, 25 + 3 * pulse);
+        dc.DrawEllipse(EntrySlitBrush, null, new Point(ex, ey), 3.8, 25 + 3 * pulse);
 
         dc.PushTransform(new RotateTransform(scene.BeamAngleDeg, ex, ey));
-        dc.DrawEllipse(streak, null, new Point(ex, ey), 15 + 2.5 * pulse, 2.5);
+        dc.DrawEllipse(EntryStreakBrush, null, new Point(ex, ey), 15 + 2.5 * pulse, 2.5);
         dc.Pop();
 
         dc.DrawEllipse(MakeRadial(BeamCoral, 0.82), null, new Point(ex, ey), 5.6, 5.6);
@@ -1352,10 +1347,8 @@ public sealed class BeamStage : FrameworkElement
     private static void DrawRightExitAperture(DrawingContext dc, in SceneProfile scene,
         double ox, double oy, double pulse)
     {
-        var streak = EntryStreakBrush;
-
         dc.PushTransform(new RotateTransform(scene.BeamAngleDeg, ox, oy));
-        dc.DrawEllipse(streak, null, new Point(ox + 1.5, oy), 8.5 + 1.5 * pulse, 1.7);
+        dc.DrawEllipse(EntryStreakBrush, null, new Point(ox + 1.5, oy), 8.5 + 1.5 * pulse, 1.7);
         dc.Pop();
 
         dc.DrawEllipse(MakeRadial(BeamColor, 0.62), null, new Point(ox, oy), 3.6, 3.6);
@@ -1363,7 +1356,7 @@ public sealed class BeamStage : FrameworkElement
     }
 
     private static void DrawPillarLabel(DrawingContext dc, double x, string text,
-        StageStatus status, FontFamily fontFamily, double dpi)
+        StageStatus status, FontFamily fontFamily, double pixelsPerDip)
     {
         // Ingress hierarchy: focused word is clearly brighter than neighbor/later.
         var color = status switch
@@ -1378,7 +1371,7 @@ public sealed class BeamStage : FrameworkElement
         var typeface = new Typeface(fontFamily, FontStyles.Normal, FontWeights.Medium,
             FontStretches.Normal);
         var ft = new FormattedText(text, CultureInfo.CurrentUICulture, FlowDirection.LeftToRight,
-            typeface, 12, Solid(color), dpi);
+            typeface, 12, Solid(color), pixelsPerDip);
 
         // Baseline below every pillar face (both collapsed & expanded).
         dc.DrawText(ft, new Point(x - ft.Width / 2, LabelY - ft.Baseline));

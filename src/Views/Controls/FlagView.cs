@@ -153,11 +153,11 @@ public sealed class FlagView : FrameworkElement
         double r = Math.Clamp(CornerRadius, 0, Math.Min(w, h) / 2);
         var bounds = new Rect(0, 0, w, h);
 
-        var radius = new RectangleGeometry(bounds, r, r);
-        radius.Freeze();
+        var clip = new RectangleGeometry(bounds, r, r);
+        clip.Freeze();
         // The flag or badge is drawn inside this clip. The cover scaling in DrawFlag can overflow
         // the box, and the clip crops that overflow.
-        dc.PushClip(radius);
+        dc.PushClip(clip);
 
         FlagSpec? spec = FlagArt.Get(Code);
         if (spec is null) DrawBadge(dc, bounds);
@@ -258,37 +258,37 @@ public sealed class FlagView : FrameworkElement
     private static void DrawOverlay(DrawingContext dc, FlagSpec spec)
     {
         // The null check before the call to DrawOverlay guarantees OverlayColor is set.
-        var on = BrushFor(spec.OverlayColor!);
-        SolidColorBrush? onB = spec.OverlayColor2 is { } h2 ? BrushFor(h2) : null;
+        var overlay = BrushFor(spec.OverlayColor!);
+        SolidColorBrush? overlay2 = spec.OverlayColor2 is { } h2 ? BrushFor(h2) : null;
         switch (spec.Overlay)
         {
             case FlagOverlay.FinlandCross:
-                dc.DrawRectangle(on, null, new Rect(8.3, 0, 5, ViewH));
-                dc.DrawRectangle(on, null, new Rect(0, 7.5, ViewW, 5));
+                dc.DrawRectangle(overlay, null, new Rect(8.3, 0, 5, ViewH));
+                dc.DrawRectangle(overlay, null, new Rect(0, 7.5, ViewW, 5));
                 break;
 
             case FlagOverlay.NordicCross:
-                if (onB is not null)
+                if (overlay2 is not null)
                 {
                     // The wider secondary bars go first and the primary bars go on top, leaving a
                     // 1.2-unit rim on each side (6.2 − 3.8 = 2.4, and 6.4 − 4 = 2.4).
-                    dc.DrawRectangle(onB, null, new Rect(8.2, 0, 6.2, ViewH));
-                    dc.DrawRectangle(onB, null, new Rect(0, 6.8, ViewW, 6.4));
+                    dc.DrawRectangle(overlay2, null, new Rect(8.2, 0, 6.2, ViewH));
+                    dc.DrawRectangle(overlay2, null, new Rect(0, 6.8, ViewW, 6.4));
                 }
-                dc.DrawRectangle(on, null, new Rect(9.4, 0, 3.8, ViewH));
-                dc.DrawRectangle(on, null, new Rect(0, 8, ViewW, 4));
+                dc.DrawRectangle(overlay, null, new Rect(9.4, 0, 3.8, ViewH));
+                dc.DrawRectangle(overlay, null, new Rect(0, 8, ViewW, 4));
                 break;
 
             case FlagOverlay.Cross:
-                if (onB is not null)
+                if (overlay2 is not null)
                 {
                     // These bars are centred on the middle of the plane: 11.8 + 3.2 = 15 and 13 +
                     // 2 = 15.
-                    dc.DrawRectangle(onB, null, new Rect(11.8, 0, 6.4, ViewH));
-                    dc.DrawRectangle(onB, null, new Rect(0, 6.8, ViewW, 6.4));
+                    dc.DrawRectangle(overlay2, null, new Rect(11.8, 0, 6.4, ViewH));
+                    dc.DrawRectangle(overlay2, null, new Rect(0, 6.8, ViewW, 6.4));
                 }
-                dc.DrawRectangle(on, null, new Rect(13, 0, 4, ViewH));
-                dc.DrawRectangle(on, null, new Rect(0, 8, ViewW, 4));
+                dc.DrawRectangle(overlay, null, new Rect(13, 0, 4, ViewH));
+                dc.DrawRectangle(overlay, null, new Rect(0, 8, ViewW, 4));
                 break;
 
             case FlagOverlay.UnionJack:
@@ -302,98 +302,98 @@ public sealed class FlagView : FrameworkElement
                 dc.DrawGeometry(null, PenFor(spec.OverlayColor, 1.4), SaltireGeo);
                 dc.DrawRectangle(edgeBrush, null, new Rect(0, 7, ViewW, 6));
                 dc.DrawRectangle(edgeBrush, null, new Rect(12, 0, 6, ViewH));
-                dc.DrawRectangle(on, null, new Rect(0, 8.2, ViewW, 3.6));
-                dc.DrawRectangle(on, null, new Rect(13.2, 0, 3.6, ViewH));
+                dc.DrawRectangle(overlay, null, new Rect(0, 8.2, ViewW, 3.6));
+                dc.DrawRectangle(overlay, null, new Rect(13.2, 0, 3.6, ViewH));
                 break;
             }
 
             case FlagOverlay.SwissCross:
                 // Both bars are 3.6 x 12 and centred on (15, 10): 13.2 + 1.8 = 15, and 4 + 6 = 10.
-                dc.DrawRectangle(on, null, new Rect(13.2, 4, 3.6, 12));
-                dc.DrawRectangle(on, null, new Rect(9, 8.2, 12, 3.6));
+                dc.DrawRectangle(overlay, null, new Rect(13.2, 4, 3.6, 12));
+                dc.DrawRectangle(overlay, null, new Rect(9, 8.2, 12, 3.6));
                 break;
 
             case FlagOverlay.BolnisiCross:
-                dc.DrawRectangle(on, null, new Rect(0, 8, ViewW, 4));
-                dc.DrawRectangle(on, null, new Rect(13, 0, 4, ViewH));
+                dc.DrawRectangle(overlay, null, new Rect(0, 8, ViewW, 4));
+                dc.DrawRectangle(overlay, null, new Rect(13, 0, 4, ViewH));
                 (double X, double Y)[] crosslets = { (6.5, 4), (23.5, 4), (6.5, 16), (23.5, 16) };
                 foreach (var (cx, cy) in crosslets)
                 {
                     // Each crosslet is two 3.2 x 1 bars centred on its point.
-                    dc.DrawRectangle(on, null, new Rect(cx - 1.6, cy - 0.5, 3.2, 1));
-                    dc.DrawRectangle(on, null, new Rect(cx - 0.5, cy - 1.6, 1, 3.2));
+                    dc.DrawRectangle(overlay, null, new Rect(cx - 1.6, cy - 0.5, 3.2, 1));
+                    dc.DrawRectangle(overlay, null, new Rect(cx - 0.5, cy - 1.6, 1, 3.2));
                 }
                 break;
 
             case FlagOverlay.Disc:
-                dc.DrawEllipse(on, null, new Point(15, 10), 6, 6);
+                dc.DrawEllipse(overlay, null, new Point(15, 10), 6, 6);
                 break;
 
             case FlagOverlay.SmallDisc:
-                dc.DrawEllipse(on, null, new Point(15, 10), 3.2, 3.2);
+                dc.DrawEllipse(overlay, null, new Point(15, 10), 3.2, 3.2);
                 break;
 
             case FlagOverlay.SplitDisc:
             {
                 var disc = new EllipseGeometry(new Point(15, 10), 5.5, 5.5);
-                dc.DrawGeometry(on, null, disc);
-                if (onB is not null)
+                dc.DrawGeometry(overlay, null, disc);
+                if (overlay2 is not null)
                 {
                     // Only the half of the disc with y ≥ 10 gets the second colour. The upper half
                     // keeps the first colour drawn above.
                     var clip = Geometry.Combine(disc,
                         new RectangleGeometry(new Rect(0, 10, ViewW, 10)),
                         GeometryCombineMode.Intersect, null);
-                    dc.DrawGeometry(onB, null, clip);
+                    dc.DrawGeometry(overlay2, null, clip);
                 }
                 break;
             }
 
             case FlagOverlay.Canton:
-                dc.DrawRectangle(on, null, new Rect(0, 0, 12, 10.76923076923077));
+                dc.DrawRectangle(overlay, null, new Rect(0, 0, 12, 10.76923076923077));
                 break;
 
             case FlagOverlay.Triangle:
-                dc.DrawGeometry(on, null, CzechTriangleGeo);
+                dc.DrawGeometry(overlay, null, CzechTriangleGeo);
                 break;
 
             case FlagOverlay.BarLeft:
-                dc.DrawRectangle(on, null, new Rect(0, 0, 7.5, ViewH));
+                dc.DrawRectangle(overlay, null, new Rect(0, 0, 7.5, ViewH));
                 break;
 
             case FlagOverlay.Crescent:
-                dc.DrawEllipse(on, null, new Point(10.5, 10), 5, 5);
+                dc.DrawEllipse(overlay, null, new Point(10.5, 10), 5, 5);
                 // This disc uses the field colour and is offset right to cut a crescent out of the
                 // first disc. It only looks right when Colors[0] is the colour behind the disc.
                 dc.DrawEllipse(BrushFor(spec.Colors[0]), null, new Point(11.8, 10), 4, 4);
                 break;
 
             case FlagOverlay.CrescentStar:
-                dc.DrawEllipse(on, null, new Point(10.5, 10), 5, 5);
+                dc.DrawEllipse(overlay, null, new Point(10.5, 10), 5, 5);
                 dc.DrawEllipse(BrushFor(spec.Colors[0]), null, new Point(11.8, 10), 4, 4);
-                dc.DrawGeometry(on, null, TurkeyStarGeo);
+                dc.DrawGeometry(overlay, null, TurkeyStarGeo);
                 break;
 
             case FlagOverlay.KazakhSun:
                 // With my = 1, 4, 7, 10, 13 and 16, this draws six blocks down the left edge.
                 for (double my = 1; my <= 16; my += 3)
-                    dc.DrawRectangle(on, null, new Rect(1.4, my, 1.8, 1.4));
-                dc.DrawEllipse(on, null, new Point(15.6, 9), 3.6, 3.6);
+                    dc.DrawRectangle(overlay, null, new Rect(1.4, my, 1.8, 1.4));
+                dc.DrawEllipse(overlay, null, new Point(15.6, 9), 3.6, 3.6);
                 break;
 
             case FlagOverlay.SingaporeCrescent:
             {
                 // When no second colour is given, the inner disc falls back to the field colour.
                 // That fallback is what turns the first disc into a crescent.
-                var inner = onB ?? BrushFor(spec.Colors[0]);
-                dc.DrawEllipse(on, null, new Point(7, 5), 3.4, 3.4);
+                var inner = overlay2 ?? BrushFor(spec.Colors[0]);
+                dc.DrawEllipse(overlay, null, new Point(7, 5), 3.4, 3.4);
                 dc.DrawEllipse(inner, null, new Point(8.3, 5), 3, 3);
                 for (int i = 0; i < 5; i++)
                 {
                     // The angle starts at −90°, and since y grows downward that puts the first dot
                     // straight up. Five dots are spaced 72° apart on a radius of 1.7.
                     double a = (-90 + i * 72) * Math.PI / 180;
-                    dc.DrawEllipse(on, null, new Point(10.9 + 1.7 * Math.Cos(a), 5 + 1.7 * Math.Sin(a)),
+                    dc.DrawEllipse(overlay, null, new Point(10.9 + 1.7 * Math.Cos(a), 5 + 1.7 * Math.Sin(a)),
                         0.55, 0.55);
                 }
                 break;
@@ -401,11 +401,11 @@ public sealed class FlagView : FrameworkElement
 
             case FlagOverlay.Bauhinia:
             {
-                var gold = onB ?? BrushFor(spec.Colors[0]);
+                var gold = overlay2 ?? BrushFor(spec.Colors[0]);
                 for (int i = 0; i < 5; i++)
                 {
                     double a = (-90 + i * 72) * Math.PI / 180;
-                    dc.DrawEllipse(on, null, new Point(15 + 3.4 * Math.Cos(a), 10 + 3.4 * Math.Sin(a)),
+                    dc.DrawEllipse(overlay, null, new Point(15 + 3.4 * Math.Cos(a), 10 + 3.4 * Math.Sin(a)),
                         2.3, 2.3);
                 }
                 dc.DrawEllipse(gold, null, new Point(15, 10), 1.1, 1.1);
@@ -414,15 +414,15 @@ public sealed class FlagView : FrameworkElement
 
             case FlagOverlay.Taegeuk:
             {
-                var blue = onB ?? BrushFor("#576183");
+                var blue = overlay2 ?? BrushFor("#576183");
                 // The rotation is about the disc centre and applies only to the disc and the two
                 // small circles. It is popped before the trigrams so they keep their own angles.
                 dc.PushTransform(new RotateTransform(-34, 15, 10));
-                dc.DrawEllipse(on, null, new Point(15, 10), 5, 5);
+                dc.DrawEllipse(overlay, null, new Point(15, 10), 5, 5);
                 dc.DrawGeometry(blue, null, TaegeukLowerGeo);
                 // Circles of half the disc radius, drawn on each side of the centre, turn the
                 // straight split between the halves into an S-shaped curve.
-                dc.DrawEllipse(on, null, new Point(12.5, 10), 2.5, 2.5);
+                dc.DrawEllipse(overlay, null, new Point(12.5, 10), 2.5, 2.5);
                 dc.DrawEllipse(blue, null, new Point(17.5, 10), 2.5, 2.5);
                 dc.Pop();
 
@@ -436,7 +436,7 @@ public sealed class FlagView : FrameworkElement
             }
 
             case FlagOverlay.MapleLeaf:
-                dc.DrawGeometry(on, null, MapleLeafGeo);
+                dc.DrawGeometry(overlay, null, MapleLeafGeo);
                 break;
 
             case FlagOverlay.StarOfDavid:
@@ -447,14 +447,14 @@ public sealed class FlagView : FrameworkElement
             }
 
             case FlagOverlay.BelarusOrnament:
-                dc.DrawRectangle(on, null, new Rect(0, 0, 4, ViewH));
+                dc.DrawRectangle(overlay, null, new Rect(0, 0, 4, ViewH));
                 // The diamonds sit inside the 4-unit bar drawn just above. They are filled with
                 // the second colour, or with the field colour when none is given.
-                dc.DrawGeometry(onB ?? BrushFor(spec.Colors[0]), null, BelarusDiamondsGeo);
+                dc.DrawGeometry(overlay2 ?? BrushFor(spec.Colors[0]), null, BelarusDiamondsGeo);
                 break;
 
             case FlagOverlay.Diamond:
-                dc.DrawGeometry(on, null, BrazilDiamondGeo);
+                dc.DrawGeometry(overlay, null, BrazilDiamondGeo);
                 break;
         }
     }
