@@ -4,6 +4,7 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using LiteVpn.Core;
 using LiteVpn.Models;
+using LiteVpn.Net;
 using LiteVpn.Services;
 
 namespace LiteVpn.Views;
@@ -298,7 +299,7 @@ public partial class MainWindow : Window
         // within each group.
         foreach (var p in S.Profiles.OrderByDescending(p => p.Favorite).Take(40))
         {
-            var mi = FlyoutItem(ServerMenuHeader(p, p.Id == activeId), new RoutedEventHandler(MenuServer_Click));
+            var mi = FlyoutItem(ServerMenuHeader(p, p.Id == activeId), MenuServer_Click);
             mi.Tag = p.Id;
             menu.Items.Add(mi);
         }
@@ -331,12 +332,12 @@ public partial class MainWindow : Window
         row.Children.Add(name);
         var delay = new TextBlock
         {
-            Text = p.DelayMs == -1 ? "" : p.DelayMs == -2 ? "нет ответа" : p.DelayText, FontSize = 11, Margin = new Thickness(10, 0, 0, 0),
+            Text = p.DelayMs == ConnectivityTester.Untested ? "" : p.DelayMs == ConnectivityTester.Timeout ? "нет ответа" : p.DelayText, FontSize = 11, Margin = new Thickness(10, 0, 0, 0),
             VerticalAlignment = VerticalAlignment.Center,
         };
         // -2 is shown as an alert and 100 ms or more as a warning; anything else, including -1, is
         // shown as OK. For example, 150 is a warning and 80 is OK.
-        string tone = p.DelayMs == -2 ? "B.Alert" : p.DelayMs >= 100 ? "B.Warn" : "B.Ok";
+        string tone = p.DelayMs == ConnectivityTester.Timeout ? "B.Alert" : p.DelayMs >= 100 ? "B.Warn" : "B.Ok";
         delay.SetResourceReference(TextBlock.ForegroundProperty, tone);
         row.Children.Add(delay);
         return row;

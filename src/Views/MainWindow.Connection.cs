@@ -656,9 +656,8 @@ public partial class MainWindow
         // Причину блокировки показываем под кольцом, когда она есть; нет — панель свёрнута.
         if (PanelHeroWhy != null && TxtHeroWhy != null)
         {
-            var has = !string.IsNullOrEmpty(whyText);
             TxtHeroWhy.Text = whyText ?? "";
-            PanelHeroWhy.Visibility = has ? Visibility.Visible : Visibility.Collapsed;
+            PanelHeroWhy.Visibility = !string.IsNullOrEmpty(whyText) ? Visibility.Visible : Visibility.Collapsed;
         }
 
         if (secondary is { } second)

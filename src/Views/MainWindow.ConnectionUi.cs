@@ -33,7 +33,7 @@ public partial class MainWindow : Window
         // rejoining are never both true. A user stop suppresses both.
         var reconnecting = !_userStopped && _reconnectAttempt > 0 && !S.Settings.Mode.UsesJoiner();
         var rejoining = !_userStopped && _rejoinAttempt > 0 && S.Settings.Mode.UsesJoiner();
-        var noticing = reconnecting || rejoining;   //краш ядра или обрыв звонка — попытка непрерывна
+        var retrying = reconnecting || rejoining;   //краш ядра или обрыв звонка — попытка непрерывна
 
         var joiner = EffectiveMode().UsesJoiner();   //во время старта смена режима не прячет ход подключения
         // For the joiner, the profile is the core's own or one built from the call link.
@@ -50,7 +50,7 @@ public partial class MainWindow : Window
         // Dim levels: 0.0 when running cleanly, 0.28 while starting or retrying, 0.36 after any
         // failure (even a running one), 0.55 when idle.
         double dim = running ? (observedFailure is null ? 0.0 : 0.36)
-                     : (starting || noticing) ? 0.28
+                     : (starting || retrying) ? 0.28
                      : (S.Core.State == CoreState.Failed || observedFailure is not null) ? 0.36 : 0.55;
         SetHeroDim(dim);
 
@@ -188,8 +188,7 @@ public partial class MainWindow : Window
             else if (joiner)
             {
                 // в вызове — про «готово к звонку» не говорим: звонок уже идёт
-                var src = S.WhitelistLink?.Platform ?? S.Settings.WhitelistPlatform;
-                var platformName = PlatformName(src);
+                var platformName = PlatformName(S.WhitelistLink?.Platform ?? S.Settings.WhitelistPlatform);
                 TxtHeroCaption.Text   = "СПИСКИ · " + platformName.ToUpperInvariant();
                 TxtStatus.Text        = "Подключено через звонок";
                 var since = S.WhitelistLinkSince ?? S.WhitelistStartedAt;
@@ -339,7 +338,7 @@ public partial class MainWindow : Window
             : Color.FromRgb(0xF6, 0xF3, 0xF4));
 
         // Retries count as busy, so the accent colour stays on between attempts.
-        var busy = running || starting || noticing;
+        var busy = running || starting || retrying;
         var dotColor = bad
             ? Color.FromRgb(0xF3, 0xA9, 0x3C)        // оборван, но сеть жива — янтарное предупреждение
             : busy
@@ -373,11 +372,11 @@ public partial class MainWindow : Window
         NavDot.SetResourceReference(System.Windows.Shapes.Ellipse.FillProperty, navKey);
 
         // Appended only to the two hints that require administrator rights.
-        var namedNotAdmin = !Core.Elevation.IsAdministrator ? " — сейчас прав нет" : "";
+        var notAdminSuffix = !Core.Elevation.IsAdministrator ? " — сейчас прав нет" : "";
         TxtModeHint.Text = S.Settings.Mode switch
         {
-            RunMode.Tun         => "Весь трафик компьютера, включая игры. Нужны права администратора" + namedNotAdmin + ".",
-            RunMode.Whitelist   => "Трафик внутри видеозвонка — сервер не нужен. Нужны ссылка на звонок и права администратора" + namedNotAdmin + ".",
+            RunMode.Tun         => "Весь трафик компьютера, включая игры. Нужны права администратора" + notAdminSuffix + ".",
+            RunMode.Whitelist   => "Трафик внутри видеозвонка — сервер не нужен. Нужны ссылка на звонок и права администратора" + notAdminSuffix + ".",
             RunMode.Manual      => "Только локальный порт: в системе ничего не меняется, адрес нужно вписать вручную.",
             _                   => "Системный прокси: браузеры и программы, которые его уважают. Без прав администратора.",
         };
@@ -406,6 +405,6 @@ public partial class MainWindow : Window
         if (BtnSpeed != null)
             BtnSpeed.IsEnabled = (running && S.Settings.EnableStats) || _speedCts != null;
         // The tray gets the same flags and profile as the window, so both show the same state.
-        UpdateTrayState(running, starting, noticing, p);
+        UpdateTrayState(running, starting, retrying, p);
     }
 }

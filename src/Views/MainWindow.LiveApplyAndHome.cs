@@ -61,8 +61,7 @@ public partial class MainWindow
 
         // When a reconnect is not allowed right now, the change waits for the next connect instead
         // of being forced.
-        var can = CanReconnectNow(out var cantWhy);
-        if (!can)
+        if (!CanReconnectNow(out var cantWhy))
         {
             S.Log.App(LogLevel.Info, $"{what}: на ходу применить нельзя ({result.Message}), переподключиться сейчас тоже ({cantWhy}).");
             return $"Сохранено. Применится при следующем подключении: {cantWhy}.";
@@ -171,30 +170,30 @@ public partial class MainWindow
 
         var delay = profile?.DelayMs;
         // Delays of 100 or more show as warning. For example, 85 gives B.Ok and 140 gives B.Warn.
-        var brush = delay switch
+        var brushKey = delay switch
         {
-            null or -1 => "B.TextFaint",
+            null or ConnectivityTester.Untested => "B.TextFaint",
             >= 100 => "B.Warn",
-            -2 => "B.Alert",
+            ConnectivityTester.Timeout => "B.Alert",
             _ => "B.Ok",
         };
 
-        TxtProbe.SetResourceReference(TextBlock.ForegroundProperty, delay == -2 ? "B.Alert" : "B.TextMuted");
+        TxtProbe.SetResourceReference(TextBlock.ForegroundProperty, delay == ConnectivityTester.Timeout ? "B.Alert" : "B.TextMuted");
         TxtProbe.Text = delay switch
         {
-            null or -1 => "",
-            -2 => "прямой связи нет — адрес не отвечает без VPN",
+            null or ConnectivityTester.Untested => "",
+            ConnectivityTester.Timeout => "прямой связи нет — адрес не отвечает без VPN",
             _ => _probeAdapter == null ? "" : $"напрямую: {delay} мс через «{_probeAdapter}»",
         };
         TxtProbe.Visibility = TxtProbe.Text.Length > 0 ? Visibility.Visible : Visibility.Collapsed;
 
         BtnProbe.Content = delay switch
         {
-            null or -1 => "—",
-            -2 => "нет ответа",
+            null or ConnectivityTester.Untested => "—",
+            ConnectivityTester.Timeout => "нет ответа",
             _ => $"{delay} мс",
         };
-        BtnProbe.SetResourceReference(Control.ForegroundProperty, brush);
+        BtnProbe.SetResourceReference(Control.ForegroundProperty, brushKey);
     }
 
     private void ShowRoutingNotice(string text, string? undoLabel = null, Action? onUndo = null)
@@ -520,7 +519,7 @@ public partial class MainWindow
         if (_connecting || S.Core.State is CoreState.Running or CoreState.Connecting)
             return false;
 
-        // Off and Need are the only stage statuses that count as quiet.
+        // Pending and Need are the only stage statuses that count as quiet.
         return S.Stages.All.All(st => st.Status is StageStatus.Pending or StageStatus.Need);
     }
 

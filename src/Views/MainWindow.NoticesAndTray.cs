@@ -13,7 +13,7 @@ using LiteVpn.Models;
 using LiteVpn.Services;
 using SdIcon = System.Drawing.Icon;
 using SdSystemIcons = System.Drawing.SystemIcons;
-using SrFontStyle = System.Drawing.FontStyle;
+using SdFontStyle = System.Drawing.FontStyle;
 
 namespace LiteVpn.Views;
 
@@ -123,7 +123,7 @@ public partial class MainWindow : Window
 
             var showItem = new ToolStripMenuItem("Показать окно", null,
                 (_, _) => RestoreFromTray());
-            showItem.Font = new System.Drawing.Font(showItem.Font, SrFontStyle.Bold);
+            showItem.Font = new System.Drawing.Font(showItem.Font, SdFontStyle.Bold);
 
             _trayConnect = new ToolStripMenuItem("Подключить", null, async (_, _) => await ConnectAsync(false));
             _trayDisconnect = new ToolStripMenuItem("Отключить", null, async (_, _) => await CancelOrDisconnectAsync());

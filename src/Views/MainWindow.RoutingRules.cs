@@ -31,11 +31,11 @@ namespace LiteVpn.Views
             // The code treats the last rule as the fallback once EnsureFallbackRule has run, so
             // user rules are indices 0 to Count-2. For example, 5 rules give 4 user rows.
             int userCount = _editingRouting.Rules.Count - 1;
-            string preset = ConcisePresetSubtitle(_editingRouting);
-            TxtRoutingDesc.Text = preset;
+            string subtitle = ConcisePresetSubtitle(_editingRouting);
+            TxtRoutingDesc.Text = subtitle;
             // The full description goes into the tooltip only when the subtitle is shorter than
             // it.
-            TxtRoutingDesc.ToolTip = _editingRouting.Description.Length > preset.Length ? _editingRouting.Description : null;
+            TxtRoutingDesc.ToolTip = _editingRouting.Description.Length > subtitle.Length ? _editingRouting.Description : null;
 
             SyncQuickActionDefault(_editingRouting, fallback);
 
@@ -527,7 +527,7 @@ namespace LiteVpn.Views
                     // live only if it is the active set.
                     if (_editingRouting == profile) RefreshRules();
                     if (profile.Id == S.ActiveRouting.Id)
-                    { string undone = await ApplyLiveAsync("Возвращено правило " + ruleTitle); ShowRoutingNotice(undone); }
+                        ShowRoutingNotice(await ApplyLiveAsync("Возвращено правило " + ruleTitle));
                 });
         }
 

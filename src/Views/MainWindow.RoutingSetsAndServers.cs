@@ -170,8 +170,7 @@ public partial class MainWindow
             return;
         }
 
-        string? warning = await ApplyLiveAsync($"Правила набора «{_editingRouting.Name}»");
-        ShowRoutingNotice(warning);
+        ShowRoutingNotice(await ApplyLiveAsync($"Правила набора «{_editingRouting.Name}»"));
     }
 
     private void RefreshServers()
@@ -240,7 +239,7 @@ public partial class MainWindow
     /// <summary>Second line for a subscription in the server list.</summary>
     private string BuildSubInfo(SubscriptionItem s)
     {
-        int count = S.Profiles.Where(p => p.SubId == s.Id).ToList().Count;
+        int count = S.Profiles.Count(p => p.SubId == s.Id);
         var parts = new List<string> { Plural(count, "сервер", "сервера", "серверов") };
 
         string traffic = new LiteVpn.Net.SubInfo(
@@ -327,16 +326,16 @@ public partial class MainWindow
         await ImportTextAsync(link, sender as Button);
     }
 
-    private async Task ImportTextAsync(string text, Button? busy, bool fromEmptyCard = false)
+    private async Task ImportTextAsync(string text, Button? busyButton, bool fromEmptyCard = false)
     {
         // URLs are treated as subscriptions; anything else is parsed as server links. The button
         // is disabled during the fetch and then put back to its earlier state, not forced on.
         if (LiteVpn.Net.SubscriptionFetcher.LooksLikeUrl(text))
         {
-            bool wasEnabled = busy?.IsEnabled ?? true;
-            if (busy != null) busy.IsEnabled = false;
+            bool wasEnabled = busyButton?.IsEnabled ?? true;
+            if (busyButton != null) busyButton.IsEnabled = false;
             try { await ImportSubscriptionAsync(text.Trim()); }
-            finally { if (busy != null) busy.IsEnabled = wasEnabled; }
+            finally { if (busyButton != null) busyButton.IsEnabled = wasEnabled; }
             return;
         }
 
@@ -468,12 +467,12 @@ public partial class MainWindow
             // The hint depends on what was tried. It differs for a request already sent through
             // the VPN, an existing subscription that could be switched to VPN updates, and a new
             // link.
-            string hintNeg = proxyPort != null
+            string hint = proxyPort != null
                 ? "Запрос шёл через VPN."
                 : existingSub != null
                     ? "Если сервер подписки заблокирован, включите для неё «Обновлять через VPN» в настройках."
                     : "Проверьте ссылку. Если адрес подписки заблокирован, сначала подключитесь к VPN.";
-            ShowNotice("Не удалось загрузить подписку: " + result.Error, hintNeg, style: "warn");
+            ShowNotice("Не удалось загрузить подписку: " + result.Error, hint, style: "warn");
             return;
         }
 

@@ -577,16 +577,15 @@ namespace LiteVpn.Views
         private void BtnDiag_Click(object sender, RoutedEventArgs e) => RunDiagnosticsIntoUi(verbose: true);
 
         /// <summary>Прогоняет диагностику и выводит результат плашками.</summary>
-        private async void RunDiagnosticsIntoUi(bool verbose = false, bool withTest = true)
+        private async void RunDiagnosticsIntoUi(bool verbose = false, bool withDnsCheck = true)
         {
             // The synchronous checks are shown at once. The list is shown again once the DNS check
-            // has finished. Without withTest the DNS check, which goes to the network, is skipped.
+            // has finished. Without withDnsCheck the DNS check, which goes to the network, is skipped.
             var items = Diagnostics.Run(S.Settings);
             ShowDiagnostics(items);
-            if (!withTest) return;
+            if (!withDnsCheck) return;
 
-            var geo = await DnsCheck.RunAsync();
-            items.AddRange(geo);
+            items.AddRange(await DnsCheck.RunAsync());
 
             // The continuation may resume off the UI thread, so the final update is marshalled
             // when needed.

@@ -361,8 +361,7 @@ public partial class MainWindow : Window
         if (auto || _interferenceAsked)
             return Task.FromResult(true);
 
-        bool stoppableExists = _interference.Any(Interference.CanStop);
-        if (!stoppableExists)
+        if (!_interference.Any(Interference.CanStop))
         {
             // Остановить отсюда нечего — только пояснение.
             _interferenceAsked = true;
@@ -421,8 +420,7 @@ public partial class MainWindow : Window
             return;
 
         // Пока VPN запускается или работает, ничего не трогаем.
-        CoreState state = S.Core.State;
-        if (state is CoreState.Starting or CoreState.Running)
+        if (S.Core.State is CoreState.Starting or CoreState.Running)
             return;
         if (_connecting)
             return;
@@ -552,10 +550,10 @@ public partial class MainWindow : Window
         bool connections = ViewConnections?.IsChecked == true;
         int totalNow = connections ? _connTotal : _counts.Total;
 
-        int havevisible = connections ? _connRows.Count : _logRows.Count;
+        int visibleCount = connections ? _connRows.Count : _logRows.Count;
         bool hasNone = totalNow == 0;
         bool running = S.Core.State == CoreState.Running;
-        if (BtnLogCopy != null) BtnLogCopy.IsEnabled = havevisible > 0;
+        if (BtnLogCopy != null) BtnLogCopy.IsEnabled = visibleCount > 0;
         if (BtnLogClear != null) BtnLogClear.IsEnabled = !hasNone;
 
         // Точка перед заголовком — статусная: «сейчас собирается лог» (живое подключение) или «закрыто/старое».
@@ -570,7 +568,7 @@ public partial class MainWindow : Window
         if (PanelLogsEmpty != null && TxtLogsNoMatch != null)
         {
             PanelLogsEmpty.Visibility = hasNone ? Visibility.Visible : Visibility.Collapsed;
-            TxtLogsNoMatch.Visibility = !hasNone && havevisible == 0 ? Visibility.Visible : Visibility.Collapsed;
+            TxtLogsNoMatch.Visibility = !hasNone && visibleCount == 0 ? Visibility.Visible : Visibility.Collapsed;
             if (hasNone && TxtLogsEmptyHint != null)
             {
                 TxtLogsEmptyHint.Text = connections

@@ -155,7 +155,7 @@ public partial class MainWindow : Window
     {
         // Any FrameworkElement whose Tag is a string profile Id can trigger this.
         if (sender is not FrameworkElement { Tag: string id }) return;
-        var idx = S.Profiles.ToList().FindIndex(x => x.Id == id);
+        var idx = S.Profiles.FindIndex(x => x.Id == id);
         if (idx < 0) return;
 
         var removed = S.Profiles[idx];

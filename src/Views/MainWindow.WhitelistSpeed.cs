@@ -225,8 +225,8 @@ public partial class MainWindow
         // missing files.
         if (_pendingUpdate is { } info)
             await RunUpdateAsync(info, withExe: true);
-        else if (_repairInfo is { } files)
-            await RunUpdateAsync(files, withExe: false);
+        else if (_repairInfo is { } repair)
+            await RunUpdateAsync(repair, withExe: false);
     }
 
     /// <summary>
@@ -274,9 +274,9 @@ public partial class MainWindow
             if (needed.Count > 0)
             {
                 TxtUpdateState.Text = "Скачиваем файлы…";
-                var (done, errFiles) = await UpdateService.DownloadAssetsAsync(needed, progress);
-                if (done == null) { TxtUpdateState.Text = errFiles; S.Log.App(LogLevel.Error, "Обновление: " + errFiles); return; }
-                staged.AddRange(done);
+                var (downloaded, error) = await UpdateService.DownloadAssetsAsync(needed, progress);
+                if (downloaded == null) { TxtUpdateState.Text = error; S.Log.App(LogLevel.Error, "Обновление: " + error); return; }
+                staged.AddRange(downloaded);
             }
             if (withExe)
             {
@@ -284,9 +284,9 @@ public partial class MainWindow
                 // The same progress reporter is reused for the second download, so the bar is
                 // reset to start again from zero.
                 BarUpdate.Value = 0;
-                var (file, err) = await UpdateService.DownloadAsync(info, progress);
-                TxtUpdateState.Text = err;
-                if (file == null) { S.Log.App(LogLevel.Error, "Обновление: " + err); return; }
+                var (file, message) = await UpdateService.DownloadAsync(info, progress);
+                TxtUpdateState.Text = message;
+                if (file == null) { S.Log.App(LogLevel.Error, "Обновление: " + message); return; }
                 staged.Add(file);
             }
 
@@ -305,8 +305,8 @@ public partial class MainWindow
                 disconnected = true;
             }
 
-            var inErr = UpdateService.InstallFiles(staged);
-            if (inErr != null) { TxtUpdateState.Text = inErr; S.Log.App(LogLevel.Error, "Обновление: " + inErr); return; }
+            var installError = UpdateService.InstallFiles(staged);
+            if (installError != null) { TxtUpdateState.Text = installError; S.Log.App(LogLevel.Error, "Обновление: " + installError); return; }
             UpdateService.RemoveRetired(info);
 
             // На диске лежит снимок, сделанный до обновления: переснимаем его.
@@ -321,7 +321,7 @@ public partial class MainWindow
                 TxtUpdateState.Text = "Файлы на месте. Всё готово.";
                 InitWhitelist();
                 RenderGeoStatus();
-                RunDiagnosticsIntoUi(withTest: false);
+                RunDiagnosticsIntoUi(withDnsCheck: false);
                 // Passing a result with Info set and no pending update makes ShowUpdateResultAsync
                 // re-run the missing-file check. That empties _repairFiles and hides the download
                 // button.
@@ -423,8 +423,8 @@ public partial class MainWindow
             var progress = new Progress<int>(p => BarUpdate.Value = p);
             var (staged, err) = await UpdateService.DownloadAssetsAsync(new[] { asset }, progress);
             if (staged == null) { ShowNotice("Не удалось скачать файл.", err, null, null, "warn"); S.Log.App(LogLevel.Error, "Загрузка файла: " + err); return false; }
-            var inErr = UpdateService.InstallFiles(staged);
-            if (inErr != null) { ShowNotice("Не удалось установить файл.", inErr, null, null, "warn"); S.Log.App(LogLevel.Error, "Загрузка файла: " + inErr); return false; }
+            var installError = UpdateService.InstallFiles(staged);
+            if (installError != null) { ShowNotice("Не удалось установить файл.", installError, null, null, "warn"); S.Log.App(LogLevel.Error, "Загрузка файла: " + installError); return false; }
 
             S.Log.App(LogLevel.Info, $"Скачан файл {asset.Display} для {what}.");
             ShowNotice($"Компонент {asset.Display} установлен.", null, null, null, "ok");

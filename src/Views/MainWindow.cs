@@ -18,21 +18,21 @@ namespace LiteVpn.Views
 
         void UpdateStageUiCore()
         {
-            var s = S.Stages;
+            var stages = S.Stages;
 
             var blocker = GetPreStartBlocker();
             // Need is set only when Channel does not already show it, and Reset runs only when a
             // Need left from an earlier admin blocker is still shown. So repeated refreshes don't
             // re-apply either state.
-            if (blocker == PreStartBlocker.NeedsAdmin && s[ConnectStage.Channel].Status != StageStatus.Need)
-                s.Need(ConnectStage.Channel, "Виртуальный адаптер может создать только программа, запущенная от имени администратора.");
-            else if (blocker != PreStartBlocker.NeedsAdmin && s[ConnectStage.Channel].Status == StageStatus.Need)
-                s.Reset();
+            if (blocker == PreStartBlocker.NeedsAdmin && stages[ConnectStage.Channel].Status != StageStatus.Need)
+                stages.Need(ConnectStage.Channel, "Виртуальный адаптер может создать только программа, запущенная от имени администратора.");
+            else if (blocker != PreStartBlocker.NeedsAdmin && stages[ConnectStage.Channel].Status == StageStatus.Need)
+                stages.Reset();
 
             var mode = EffectiveMode();
             Beam.ThirdPillarLabel = mode.UsesJoiner() ? "Ответ" : "Сервер";
             bool off = IsBeamOff();
-            Beam.Apply(s, off);
+            Beam.Apply(stages, off);
 
             // --- Причина/следующий шаг чипа ---
             string reasonMsg = "";
@@ -63,7 +63,7 @@ namespace LiteVpn.Views
                                     : $"ядро завершилось · повтор через {_retryRemainingSec} с";
                 isWarn = true;
             }
-            else if (_connecting && mode.UsesJoiner() && s[ConnectStage.Channel].Status == StageStatus.Running)
+            else if (_connecting && mode.UsesJoiner() && stages[ConnectStage.Channel].Status == StageStatus.Running)
             {
                 _stageReasonAnchorIndex = 1;
                 reasonMsg = _captchaUrl != null ? "ждём проверку VK…" : "входим в звонок…";
@@ -71,7 +71,7 @@ namespace LiteVpn.Views
             }
             else
             {
-                var failedAt = s.FailedAt;
+                var failedAt = stages.FailedAt;
                 // The stage value is used directly as the pillar index, so ConnectStage order must
                 // match pillar order. The fixed anchors 0, 1 and 3 rely on the same mapping.
                 if (failedAt.HasValue) _stageReasonAnchorIndex = (int)failedAt.Value;
@@ -128,13 +128,13 @@ namespace LiteVpn.Views
                         _stageReasonAction = HeroActionKind.Reconnect;
                         break;
                     case null:
-                        if (S.Core.State == CoreState.Running && s[ConnectStage.Windows].Status == StageStatus.Think)
+                        if (S.Core.State == CoreState.Running && stages[ConnectStage.Windows].Status == StageStatus.Think)
                         {
                             _stageReasonAnchorIndex = 3;
                             reasonMsg = "Windows пока не подтвердила";
                             isWarn = true;
                         }
-                        else if (S.Core.State == CoreState.Running && s[ConnectStage.Windows].Status == StageStatus.Unknown)
+                        else if (S.Core.State == CoreState.Running && stages[ConnectStage.Windows].Status == StageStatus.Unknown)
                         {
                             _stageReasonAnchorIndex = 3;
                             reasonMsg = "Windows не ответила — проверим через 30 с";
@@ -423,7 +423,7 @@ namespace LiteVpn.Views
                 // If the optional file is not obtained, the radio goes back to the saved mode and
                 // the settings stay untouched.
                 if (!await EnsureOptionalFileAsync("core/desktop-joiner.exe", "режима «Списки»")) { RestoreModeRadio(); return; }
-                if ((sender as RadioButton)?.IsChecked != true) return;  // пользователь успел выбрать другой режим
+                if (rb.IsChecked != true) return;  // пользователь успел выбрать другой режим
                 UpdateWhitelistUi();
             }
 

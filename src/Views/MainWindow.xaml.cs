@@ -17,7 +17,6 @@ using LiteVpn.ViewModels;
 using Application = System.Windows.Application;
 using Clipboard    = System.Windows.Clipboard;
 using Cursors      = System.Windows.Input.Cursors;
-using container    = System.Windows.Controls.Panel;
 using Drawing      = System.Drawing;
 using DrawingColor = System.Drawing.Color;
 using Forms        = System.Windows.Forms;

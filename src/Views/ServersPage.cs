@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using LiteVpn.Models;
+using LiteVpn.Net;
 using LiteVpn.Services;
 
 namespace LiteVpn.Views
@@ -85,8 +86,8 @@ namespace LiteVpn.Views
                 // decides ties above 100. For example, 250 gives "warn" and 40 gives "ok". Any
                 // other negative value also falls through to "ok".
                 if (ms >= 100) return "warn";
-                if (ms == -2) return "bad";
-                if (ms == -1) return "none";
+                if (ms == ConnectivityTester.Timeout) return "bad";
+                if (ms == ConnectivityTester.Untested) return "none";
                 return "ok";
             }
         }
