@@ -114,7 +114,7 @@ public static class OutboundTags
     /// <summary>Тег исходящего соединения ядра для этого сервера.</summary>
     public static string? CoreTag(string? tag) => ServerId(tag) is { } id ? CorePrefix + id : null;
 
-    public static string Ru(string tag) => tag switch
+    public static string Label(string tag) => tag switch
     {
         "direct" => "напрямую",
         "block" => "блокировать",

@@ -34,10 +34,10 @@ public static class ConnectivityTester
         int     timeoutMs = 3_000,
         CancellationToken ct = default)
     {
-        var Unmeasurable = new Probe(Timeout, null);
-        if (string.IsNullOrWhiteSpace(p.Address) || p.Port is <= 0 or > 65535) return Unmeasurable;
+        var unmeasurable = new Probe(Timeout, null);
+        if (string.IsNullOrWhiteSpace(p.Address) || p.Port is <= 0 or > 65535) return unmeasurable;
         var addresses = await ResolveAsync(p.Address, timeoutMs, ct).ConfigureAwait(false);
-        if (addresses.Count is 0) return Unmeasurable;
+        if (addresses.Count is 0) return unmeasurable;
 
         var paths = NetworkPath.Physical(tunName);
         if (paths.Count is 0)
@@ -60,7 +60,7 @@ public static class ConnectivityTester
         var best     = measured.Where(r => r.ms >= 0).OrderBy(r => r.ms).FirstOrDefault();
         // The default tuple has a null path, so a null path means no adapter completed a
         // handshake.
-        return best.path is null ? Unmeasurable : new(best.ms, best.path.Name);
+        return best.path is null ? unmeasurable : new(best.ms, best.path.Name);
     }
 
     private static async Task<List<IPAddress>> ResolveAsync(string host, int timeoutMs, CancellationToken ct)

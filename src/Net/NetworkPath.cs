@@ -112,8 +112,7 @@ public static class NetworkPath
         {
             // For IPv4 the index goes in network byte order: index 5 becomes bytes 00 00 00 05.
             // IPv6 below takes it as is.
-            var be = IPAddress.HostToNetworkOrder(path.Index);
-            socket.SetRawSocketOption(IpprotoIp, UnicastIf, System.BitConverter.GetBytes(be));
+            socket.SetRawSocketOption(IpprotoIp, UnicastIf, System.BitConverter.GetBytes(IPAddress.HostToNetworkOrder(path.Index)));
         }
         else
         {

@@ -25,7 +25,7 @@ public static class SpeedTest
     /// <summary>Размер запроса на скачивание: заведомо больше того, что успеет пройти за отведённое время.</summary>
     private const long DownChunk = 20L * 1024 * 1024;
 
-    private const int UploadChunk = 64 * 1024;
+    private const int ChunkSize = 64 * 1024;
 
     public static async Task<SpeedResult> RunAsync(
         int socksPort, IProgress<SpeedResult>? progress, CancellationToken token)
@@ -38,7 +38,7 @@ public static class SpeedTest
 
     private static HttpClient Client(int socksPort)
     {
-        var client = new HttpClient(new SocketsHttpHandler
+        return new HttpClient(new SocketsHttpHandler
         {
             Proxy = new WebProxy($"socks5://127.0.0.1:{socksPort}"),
             UseProxy = true,
@@ -50,7 +50,6 @@ public static class SpeedTest
             // длительность ограничивает токен отмены с бюджетом, а не таймаут клиента
             Timeout = Timeout.InfiniteTimeSpan,
         };
-        return client;
     }
 
     /// <summary>
@@ -66,7 +65,7 @@ public static class SpeedTest
             using var cts = CancellationTokenSource.CreateLinkedTokenSource(token);
             cts.CancelAfter(Budget + TimeSpan.FromSeconds(10));  // страховка от зависшего запроса
 
-            var buffer = new byte[UploadChunk];
+            var buffer = new byte[ChunkSize];
             long total = 0;
             var clock = Stopwatch.StartNew();
             var lastReport = TimeSpan.Zero;
@@ -123,7 +122,7 @@ public static class SpeedTest
 
             using var content = new PushStreamContent(async stream =>
             {
-                var chunk = new byte[UploadChunk];
+                var chunk = new byte[ChunkSize];
                 while (clock.Elapsed < Budget)
                 {
                     await stream.WriteAsync(chunk, cts.Token).ConfigureAwait(false);

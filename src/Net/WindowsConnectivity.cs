@@ -23,9 +23,9 @@ public static class WindowsConnectivity
             var manager = Activator.CreateInstance(type)!;
             try
             {
-                var c = Convert.ToInt32(type.InvokeMember("GetConnectivity", BindingFlags.InvokeMethod, null, manager, null));
-                if ((c & (Ipv4Internet | Ipv6Internet)) != 0) return new(true, "Windows видит интернет");
-                if ((c & (Ipv4LocalNetwork | Ipv6LocalNetwork)) != 0) return new(false, "Windows видит только локальную сеть");
+                var connectivity = Convert.ToInt32(type.InvokeMember("GetConnectivity", BindingFlags.InvokeMethod, null, manager, null));
+                if ((connectivity & (Ipv4Internet | Ipv6Internet)) != 0) return new(true, "Windows видит интернет");
+                if ((connectivity & (Ipv4LocalNetwork | Ipv6LocalNetwork)) != 0) return new(false, "Windows видит только локальную сеть");
                 return new(false, "Windows не видит сети");
             }
             finally { Marshal.ReleaseComObject(manager); }

@@ -247,7 +247,7 @@ public static partial class RoutingSimpleView
             hint = " (подсказка: домены .ru уже идут напрямую через пакет «Российские сайты»)";
 
         return new QuickAddResult(true, isIp, DisplayDomain(storedToken),
-            $"Добавлено «{DisplayDomain(storedToken)}» → {OutboundTags.Ru(tag)}{hint}");
+            $"Добавлено «{DisplayDomain(storedToken)}» → {OutboundTags.Label(tag)}{hint}");
     }
 
     /// <summary>

@@ -440,7 +440,7 @@ namespace LiteVpn.Views
 
         private string TagLabel(string tag)
         {
-            if (!OutboundTags.IsServer(tag)) return OutboundTags.Ru(tag);
+            if (!OutboundTags.IsServer(tag)) return OutboundTags.Label(tag);
             string id = OutboundTags.ServerId(tag);
             var profile = S.Profiles.FirstOrDefault(p => p.Id == id);
             // A server tag whose profile no longer exists is labelled as going to the main route.
