@@ -1,5 +1,4 @@
 using System.Diagnostics;
-using System.Text;
 using System.Text.Json;
 using LiteVpn.Models;
 
@@ -39,19 +38,7 @@ public static class CoreStats
         try
         {
             // `-pattern` отдаёт только счётчики outbound-направлений (`outbound>>>…>>>traffic>>>…`).
-            var psi = new ProcessStartInfo
-            {
-                FileName = Paths.XrayExe,
-                Arguments = $"api statsquery --server=127.0.0.1:{apiPort} -pattern \"outbound>>>\"",
-                WorkingDirectory = Paths.CoreDir,
-                UseShellExecute = false,
-                CreateNoWindow = true,
-                RedirectStandardOutput = true,
-                RedirectStandardError = true,
-                StandardOutputEncoding = Encoding.UTF8,
-            };
-
-            using var p = Process.Start(psi);
+            using var p = Process.Start(XrayController.CoreProcess(["api", "statsquery", $"--server=127.0.0.1:{apiPort}", "-pattern", "outbound>>>"]));
             if (p == null)
             {
                 return null;
